@@ -1,0 +1,21 @@
+using Microsoft.Win32;
+using Lantedor.System.Serialization;
+using Lantedor.Diagnostics.StandardSubSystemSummit;
+
+namespace Lantedor.Installation.RegistrySettings
+{
+    /// <summary>
+    /// <para>Sentinel service configuration based on SecurityCenterConfig.xml.</para>
+    /// </summary>
+    public interface ISentinelServiceConfig
+    {
+        #region Methods
+
+        /// <summary>
+        /// When it is true, sentinel is active.
+        /// </summary>
+        bool Active { get; set; }
+
+        #endregion
+    }
+}
