@@ -6,6 +6,7 @@ namespace Lantedor.Installers.SuiteHelpers
     /// The GUID and dispatch IDs must match the host's COM interface, because calls are routed by
     /// DispId.
     /// </summary>
+    [ComImport]
     [Guid("BAFAEAED-08C6-4679-B94E-487A4D89DE63")]
     [TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable)]
     public interface ISuiteExtension
