@@ -6,6 +6,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
     /// The GUID and DispIds must match the host's COM interface exactly; changing them breaks
     /// dispatch calls from the installer.
     /// </summary>
+    [ComImport]
     [Guid("BAFAEAED-08C6-4679-B94E-487A4D89DE63")]
     [TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable)]
     public interface ISuiteExtension
