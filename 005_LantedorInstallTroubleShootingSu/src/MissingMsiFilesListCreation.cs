@@ -72,7 +72,7 @@ namespace Lantedor.InstallTroubleShooting.SuiteActions
                         // removed are checked against earlier installed versions.
                         if (actionstate != "5")
                         {
-                            List<MissingMsiDetails> returnedList = WinInstallCacheHelperInternals.TreatUpgradeCode(parcel.UpgradeCode, ref treatParcelMessage);
+                            List<MissingMsiDetails> returnedList = WinInstallCacheHelperInternals.TreatUpgradeCode(parcel.UpgradeCode, out treatParcelMessage);
 
                             suiteExtension.LogInfo(treatParcelMessage);
 
@@ -208,6 +208,7 @@ namespace Lantedor.InstallTroubleShooting.SuiteActions
         }
     }
 
+    [ComImport]
     [Guid("BAFAEAED-08C6-4679-B94E-487A4D89DE63")]
     [TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable)]
     public interface ISuiteExtension
