@@ -269,6 +269,7 @@ namespace SetupHelper
 
     #region Interface
 
+    [ComImport]
     [Guid("BAFAEAED-08C6-4679-B94E-487A4D89DE63")]
     [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDual)]
     public interface ISuiteExtension
