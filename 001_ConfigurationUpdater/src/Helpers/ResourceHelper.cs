@@ -30,7 +30,7 @@ namespace ConfigurationUpdater.Helpers
         /// Lazy iterator: each resource stream is opened, parsed and disposed only as the caller
         /// moves forward. A resource that fails to parse throws, and iteration stops there.
         /// </summary>
-        public static IEnumerable<(string fileName, XDocument document)> GetAllDefaultConfigsFromResource()
+        public static IEnumerable<(string Name, XDocument Document)> GetAllDefaultConfigsFromResource()
         {
             var assemblyInfo = Assembly.GetAssembly(typeof(ResourceHelper));
             var resourceNames = assemblyInfo.GetManifestResourceNames()

@@ -100,7 +100,7 @@ namespace ConfigurationUpdater.Installer
             // With default settings, every file is deployed, except a listed file whose type does
             // not match this installation.
             if (InstallationInfo.InstallationOption == SynergisSettingsInstallationOption
-                    .SetSynergisDefaultSettings &&
+                    .DeployNewSettings &&
                 (!hasOverrideInfo || overrideInfo.Type.HasFlag(InstallationInfo.InstallationType)))
             {
                 return true;

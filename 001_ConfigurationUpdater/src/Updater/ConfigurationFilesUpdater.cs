@@ -16,7 +16,7 @@ namespace ConfigurationUpdater.Updater
     /// Coordinates one upgrade run: it loads the configurations, applies the upgrade steps, saves
     /// the files and copies extra files.
     /// </summary>
-    public class ConfigurationFilesUpdater
+    public class ConfigurationFilesUpdater : IConfigurationFilesUpdater
     {
         private ISeverityLogger m_logger;
         private IConfigurationFilesUpdateInfo m_updateInfo;

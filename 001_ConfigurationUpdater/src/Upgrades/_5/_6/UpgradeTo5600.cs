@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lantedor.Platform.Common.Log;
 using ConfigurationUpdater.Constants_and_Enums;
 using ConfigurationUpdater.Interfaces;
 using ConfigurationUpdater.Upgrades.Strategies.Default;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using Lantedor.Platform.Common.Log;
 using ConfigurationUpdater.Constants_and_Enums;
 using ConfigurationUpdater.Interfaces;
 using ConfigurationUpdater.Upgrades.Strategies.Default;
