@@ -8,6 +8,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace InstallUtil
@@ -20,15 +21,16 @@ namespace InstallUtil
             string account = "LocalSystem";
             foreach (string arg in args)
             {
-                int equals = arg.IndexOf('=');
-                string option = arg.StartsWith("/") || arg.StartsWith("-") ? (equals < 0 ? arg : arg.Substring(0, equals)).Substring(1).ToLowerInvariant() : null;
-                if (option == null)
+                // An option is /name or /name=value; anything else (an absolute path here too) is
+                // the assembly.
+                Match option = Regex.Match(arg, @"^[/-](\w+)(?:=(.*))?$", RegexOptions.Singleline);
+                if (!option.Success)
                 {
                     assemblyPath = arg;
                 }
-                else if (option == "user" || option == "serviceusername")
+                else if (option.Groups[1].Value.Equals("user", StringComparison.OrdinalIgnoreCase) || option.Groups[1].Value.Equals("SERVICEUSERNAME", StringComparison.OrdinalIgnoreCase))
                 {
-                    account = arg.Substring(equals + 1);
+                    account = option.Groups[2].Value;
                 }
             }
             try
