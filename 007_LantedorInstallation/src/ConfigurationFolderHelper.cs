@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using Lantedor.Utils;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Lantedor.Data.Operations;
 
 namespace Lantedor.Installation
 {

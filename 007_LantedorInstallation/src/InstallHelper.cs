@@ -18,16 +18,13 @@ using ConfigurationUpdater.Constants_and_Enums;
 using ConfigurationUpdater.Installer;
 using ConfigurationUpdater.Interfaces;
 using ConfigurationUpdater.Updater;
-using ConfigurationUpdater.Upgrades;
 using ConfigurationUpdater.Upgrades.Video;
-using ConfigurationUpdater;
 using Lantedor.Data;
 using Lantedor.Data.Logging;
 using Lantedor.IO;
 using Lantedor.Installation.DataCollectorSet;
 using Lantedor.Installation.RegistrySettings;
 using Lantedor.Installation.Upgrades;
-using Lantedor.PKI;
 using Lantedor.Security.Cryptography;
 using Lantedor.Sentinel.Common.Config.Define;
 using Lantedor.Sentinel.Resources.RE.L;
@@ -958,7 +955,7 @@ namespace Lantedor.Installation
                     return 0;
                 }
 
-                if (settingOptions == SynergisSettingsInstallationOption.Reset)
+                if (settingOptions == SynergisSettingsInstallationOption.UpgradeOldSettings)
                 {
                     return UpgradeSynergisSettings(installationTypeString);
                 }
@@ -2832,7 +2829,7 @@ namespace Lantedor.Installation
         {
             switch (smtpFilter)
             {
-                case WDAppConfig.ESMTPFilter.E_SMTPFILTER_None: return "None";
+                case WDAppConfig.ESMTPFilter.E_SMTPFILTER_NONE: return "None";
                 case WDAppConfig.ESMTPFilter.E_SMTPFILTER_ERROR: return "Error";
                 case WDAppConfig.ESMTPFilter.E_SMTPFILTER_WARNING: return "Warning";
                 case WDAppConfig.ESMTPFilter.E_SMTPFILTER_INFO: return "Info";

@@ -1,5 +1,4 @@
 using Lantedor.Installation.Upgrades;
-using Lantedor.Installation.Upgrades.DatabaseMigrations;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,3 @@
-using Lantedor.System.Serialization;
-using Lantedor.Installation;
-using Lantedor.Diagnostics.StandardSubSystemSummit;
 using Debug = System.Diagnostics.Debug;
 
 namespace Lantedor.Installation.RegistrySettings

@@ -1,7 +1,5 @@
 using System;
 using Microsoft.Win32;
-using Lantedor.System.Serialization;
-using Lantedor.Diagnostics.StandardSubSystemSummit;
 
 namespace Lantedor.Installation.RegistrySettings
 {

@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using Lantedor.System.Serialization;
-using Lantedor.Diagnostics.StandardSubSystemSummit;
 
 namespace Lantedor.Installation.RegistrySettings
 {

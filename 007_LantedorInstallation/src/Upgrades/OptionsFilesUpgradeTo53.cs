@@ -1,6 +1,3 @@
-using Lantedor.Platform.Common;
-using Lantedor.Platform.Configuration;
-using Lantedor.Platform.Resources.Provider;
 using System;
 using System.Collections.Generic;
 using System.IO;
