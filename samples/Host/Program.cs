@@ -12,7 +12,8 @@ namespace Host
     /// <summary>
     /// The host example: loads one part as the installer does and drives it from standard input.
     /// Usage: mono Host.exe &lt;assembly.dll&gt; &lt;Namespace.Type&gt;, then one command a line:
-    /// "set NAME=VALUE" (suite property), "string ID=TEXT" (string table), "call Method [arg …]".
+    /// "set NAME=VALUE" (suite property), "string ID=TEXT" (string table), "call Method [arg …]",
+    /// "mkdir PATH" (a folder the installer lays).
     /// </summary>
     public sealed class Program
     {
@@ -62,6 +63,10 @@ namespace Host
                     break;
                 case "string":
                     Extension.Strings[NameOf(rest)] = ValueOf(rest);
+                    break;
+                case "mkdir":
+                    // The installer lays a folder of the install (run from the current folder).
+                    Directory.CreateDirectory(rest);
                     break;
                 case "call":
                     Call(Regex.Matches(rest, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
