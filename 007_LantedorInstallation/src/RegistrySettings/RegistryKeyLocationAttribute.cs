@@ -11,28 +11,26 @@ namespace Lantedor.Installation.RegistrySettings
     public sealed class RegistryKeyLocationAttribute : Attribute
     {
         public RegistryKeyLocationAttribute(RegistryHives hive, string basePath, string subKey, string valueName)
-            : this(hive, basePath, subKey, valueName, false)
-        {
-        }
-
-        /// <summary>
-        /// <paramref name="encrypted"/> marks a value the product stored encrypted (the telnet
-        /// passwords); the parser carries it over as stored.
-        /// </summary>
-        public RegistryKeyLocationAttribute(RegistryHives hive, string basePath, string subKey, string valueName, bool encrypted)
         {
             Hive = hive;
             BasePath = basePath;
             SubKey = subKey;
             ValueName = valueName;
-            Encrypted = encrypted;
+        }
+
+        /// <summary>
+        /// <paramref name="encrypted"/> marks a value the product stored encrypted (the telnet
+        /// passwords); the parser carries such a value over as stored.
+        /// </summary>
+        public RegistryKeyLocationAttribute(RegistryHives hive, string basePath, string subKey, string valueName, bool encrypted)
+            : this(hive, basePath, subKey, valueName)
+        {
         }
 
         public RegistryHives Hive { get; }
         public string BasePath { get; }
         public string SubKey { get; }
         public string ValueName { get; }
-        public bool Encrypted { get; }
 
         /// <summary>The key path under the hive; an empty sub key names the base key itself.</summary>
         internal string KeyPath => string.IsNullOrEmpty(SubKey) ? BasePath : BasePath + "\\" + SubKey;
