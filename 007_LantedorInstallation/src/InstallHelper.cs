@@ -927,7 +927,7 @@ namespace Lantedor.Installation
         }
 
         /// <summary>
-        /// With the Reset option this delegates to UpgradeSynergisSettings. Otherwise it first
+        /// With the UpgradeOldSettings option this delegates to UpgradeSynergisSettings. Otherwise it first
         /// deploys the configuration for the type, then runs the steps for that type. The Common
         /// type deploys no configuration files. An unparsable type or option returns 0 without
         /// doing anything.
