@@ -732,9 +732,8 @@ namespace Lantedor.Installation
                 }
                 else
                 {
-                    // If tlsChannel exists without a policy attribute, this is null and the
-                    // assignment below throws. The catch then returns false.
-                    policyAttr = node.Attributes["policy"];
+                    // A tlsChannel without a policy attribute gets one.
+                    policyAttr = node.Attributes["policy"] ?? node.Attributes.Append(lantedorServerConfigDoc.CreateAttribute("policy"));
                 }
                 policyAttr.Value = policy;
 
