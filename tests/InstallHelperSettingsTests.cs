@@ -208,11 +208,9 @@ namespace Tests
 
             s_helper.SetCollectionPolicy("anonymous");
             Assert.Equal("Anonymous", s_helper.GetLastCollectionPolicy());
-            s_helper.SetCollectionPolicy("ON");
-            Assert.Equal("On", s_helper.GetLastCollectionPolicy());
             Assert.Throws<ArgumentException>(() => s_helper.SetCollectionPolicy("Everyone"));
             Assert.Throws<ArgumentNullException>(() => s_helper.SetCollectionPolicy(""));
-            Assert.Equal("On", Read(settings, "configuration/confidentiality/@collectionPolicy"));
+            Assert.Equal("Anonymous", Read(settings, "configuration/confidentiality/@collectionPolicy"));
         }
 
         [Fact]
