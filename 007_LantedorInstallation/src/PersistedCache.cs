@@ -129,7 +129,7 @@ namespace Lantedor.Installation
             /// </summary>
             public void Save()
             {
-                using (FileStream stream = File.Open(TempFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+                using (FileStream stream = File.Open(TempFilePath, FileMode.Create, FileAccess.Write, FileShare.Read))
                 {
                     var serializer = new XmlSerializer(typeof(XmlCache));
                     serializer.Serialize(stream, this);

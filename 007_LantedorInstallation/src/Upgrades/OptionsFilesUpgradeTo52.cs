@@ -970,12 +970,12 @@ namespace Lantedor.Installation.Upgrades
                                             // Entries may be stored escaped (&gt; ... &lt;/) or as
                                             // raw markup (> ... </). The escaped form is checked
                                             // first. Its offset of 4 skips the length of "&gt;",
-                                            // while a raw ">" uses offset 0.
+                                            // while a raw ">" uses offset 1.
                                             int startIndex = line.IndexOf("&gt;");
                                             if (startIndex == -1)
                                             {
                                                 startIndex = line.IndexOf(">");
-                                                offset = 0;
+                                                offset = 1;
                                             }
                                             else
                                             {
@@ -994,8 +994,6 @@ namespace Lantedor.Installation.Upgrades
                                                 // itself. For "&gt;1514&lt;/" the start is 0 with
                                                 // offset 4, and the end is 8, so the substring
                                                 // starts at 4 with length 8-0-4 = 4, giving "1514".
-                                                // In the raw branch the offset is 0, so the
-                                                // extracted text would begin with ">".
                                                 eventType = line.Substring(startIndex + offset, endIndex - startIndex - offset);
                                             }
 
@@ -1015,7 +1013,7 @@ namespace Lantedor.Installation.Upgrades
 
                                             sb.AppendLine("    &lt;EventTypeData&gt;");
                                             sb.AppendLine("      &lt;SubType&gt;" + newSubType + "&lt;/SubType&gt;");
-                                            sb.AppendLine("      &lt;Type&gt;" + oldType + "&lt;/Type&gt;");
+                                            sb.AppendLine("      &lt;Type&gt;" + newType + "&lt;/Type&gt;");
                                             sb.AppendLine("    &lt;/EventTypeData&gt;");
                                             
                                         }
