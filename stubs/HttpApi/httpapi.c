@@ -4,7 +4,7 @@
  * HttpSetServiceConfiguration and HttpQueryServiceConfiguration (exact query) with
  * HttpServiceConfigUrlAclInfo. Windows keeps the URL reservations machine-wide; here they are a
  * text file beside Mono's emulated machine registry, $MONO_REGISTRY_PATH/httpapi-urlacl.txt
- * (/usr/share/.mono/registry when unset), one "<url prefix><TAB><SDDL>" line (UTF-8) each.
+ * (Mono's default /etc/mono/registry when unset), one "<url prefix><TAB><SDDL>" line (UTF-8) each.
  * Strings cross the boundary as UTF-16 (PWSTR) and the structures keep the Windows layout.
  * Build: gcc -shared -fPIC -o libhttpapi.so httpapi.c (Mono loads it for "httpapi.dll").
  */
@@ -57,7 +57,7 @@ static const char *AclFile(char *path, size_t size, int createFolder)
     const char *folder = getenv("MONO_REGISTRY_PATH");
     if (folder == NULL || *folder == 0)
     {
-        folder = "/usr/share/.mono/registry";
+        folder = "/etc/mono/registry";
     }
     if (createFolder)
     {

@@ -32,9 +32,10 @@ namespace Lantedor.Installation.RegistrySettings
 
         /// <summary>
         /// Each group matches a single digit, so a key like "Synergis 10.0" only matches on its
-        /// "0.0" part; the match is not anchored, so extra text around it is accepted.
+        /// "0.0" part; the match is not anchored, so extra text around it is accepted. Key names
+        /// are case-insensitive (Mono lists them in lower case), so the match ignores case.
         /// </summary>
-        public const string SENTINEL_REGISTRY_PRODUCTPATH_REGEX = @"Synergis (\d)\.(\d)"; 
+        public const string SENTINEL_REGISTRY_PRODUCTPATH_REGEX = @"(?i)Synergis (\d)\.(\d)"; 
 
         /// <summary>
         /// Must equal the string format applied to the major and minor constants above, since
