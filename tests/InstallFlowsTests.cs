@@ -63,6 +63,8 @@ namespace Tests
             {
                 folders.AddRange(Directory.GetDirectories(s_localAppData).Where(d => Regex.IsMatch(Path.GetFileName(d), "^(IsolatedStorage|SynergisCache|Lantedor Security Center .*)$")));
             }
+            // The options-file steps leave an empty machine-wide 5.2 folder.
+            folders.AddRange(Directory.GetDirectories(s_commonAppData, "Lantedor Security Center *").Where(d => !Directory.EnumerateFileSystemEntries(d).Any()));
             folders.ForEach(d => Directory.Delete(d, true));
         }
 
