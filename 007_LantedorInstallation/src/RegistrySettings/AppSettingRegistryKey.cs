@@ -1,3 +1,4 @@
+using Lantedor.Installation;
 using Debug = System.Diagnostics.Debug;
 
 namespace Lantedor.Installation.RegistrySettings

@@ -9,7 +9,8 @@ namespace Lantedor.Sentinel.Common.Config.Define
     {
         /// <summary>
         /// Directory entity-type ids (the <c>Entity.Type</c> column) of the entities that form the
-        /// partition hierarchy.
+        /// partition hierarchy. The product's real ids are not known from this tree: these are
+        /// chosen values, read only by the uncalled PartitionUpgradeToolValidation.
         /// </summary>
         private enum HierarchicalEntityType
         {

@@ -16,7 +16,7 @@ namespace Lantedor.Sentinel.Resources
 
         /// <summary>
         /// Makes a culture the product's user-interface culture: stored as the <c>Language</c>
-        /// value of the current user and of the machine, and set for this process.
+        /// value of the current user and of the machine.
         /// </summary>
         /// <param name="culture">The culture.</param>
         public static void SaveCulture(CultureInfo culture)
@@ -28,7 +28,6 @@ namespace Lantedor.Sentinel.Resources
                     key.SetValue(LanguageValueName, culture.Name, RegistryValueKind.String);
                 }
             }
-            CultureInfo.DefaultThreadCurrentUICulture = culture;
         }
 
         /// <summary>
