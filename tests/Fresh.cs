@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -17,7 +18,8 @@ namespace Tests
         /// </summary>
         public static void Registry()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"))
+                || !(Environment.GetEnvironmentVariable("HOME") ?? string.Empty).StartsWith(Path.GetTempPath().TrimEnd('/')))
             {
                 throw new InvalidOperationException("Run the tests with MONO_REGISTRY_PATH and HOME set to fresh folders (README).");
             }
@@ -28,6 +30,17 @@ namespace Tests
                     hive.DeleteSubKeyTree(name);
                 }
             }
+        }
+
+        /// <summary>
+        /// Forgets the previous installations SetPreviousInstallationPath recorded: InstallHelper
+        /// keeps them for the process.
+        /// </summary>
+        public static void PreviousInstallations()
+        {
+            Type folderHelper = typeof(Lantedor.Installation.InstallHelper).Assembly.GetType("Lantedor.Installation.ConfigurationFolderHelper");
+            ((IDictionary)folderHelper.GetField("LastInstalledVersionsOverrides").GetValue(null)).Clear();
+            ((IDictionary)folderHelper.GetField("InstallationDirectoryOverrides").GetValue(null)).Clear();
         }
 
         /// <summary>A new empty folder under the temp folder.</summary>

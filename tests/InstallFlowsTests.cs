@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -36,6 +35,7 @@ namespace Tests
         public InstallFlowsTests()
         {
             Fresh.Registry();
+            Fresh.PreviousInstallations();
             ClearFolders();
             PersistedCache.Erase();
             File.Delete(s_aclFile);
@@ -50,10 +50,6 @@ namespace Tests
             m_helper.Dispose();
             PersistedCache.Erase();
             ClearFolders();
-            // SetPreviousInstallationPath keeps its overrides for the process; later tests start without them.
-            Type folderHelper = typeof(InstallHelper).Assembly.GetType("Lantedor.Installation.ConfigurationFolderHelper");
-            ((IDictionary)folderHelper.GetField("LastInstalledVersionsOverrides").GetValue(null)).Clear();
-            ((IDictionary)folderHelper.GetField("InstallationDirectoryOverrides").GetValue(null)).Clear();
         }
 
         private static void ClearFolders()

@@ -29,6 +29,7 @@ namespace Tests
         public InstallHelperSettingsTests()
         {
             Fresh.Registry();
+            Fresh.PreviousInstallations();
             if (Directory.Exists(s_cfg))
             {
                 Directory.Delete(s_cfg, true);
