@@ -200,9 +200,11 @@ namespace Tests
         }
 
         [Fact]
-        public void InstallSynergisSettings_Common_DeploysNothing_UnknownNamesDoNothing_UpgradeOldSettingsHandsOver()
+        public void InstallSynergisSettings_Common_DeploysNothing_UnknownNamesDoNothing_UpgradeOldSettingsHandsOverTheNewestRegistryVersion()
         {
             Seed(Registry.LocalMachine, S3 + @"\VertX", ("Port", 3001));
+            Seed(Registry.LocalMachine, @"Software\Lantedor\Security Center 5.7", ("InstallDir", "/sc57"));
+            Seed(Registry.LocalMachine, @"Software\Lantedor\Security Center\5.6", ("InstallDir", "/sc56"));
 
             Assert.Equal(0, m_helper.InstallSynergisSettings("Common", "DeployNewSettings"));
             Assert.Equal(0, m_helper.InstallSynergisSettings("Gateway", "DeployNewSettings"));
@@ -212,6 +214,7 @@ namespace Tests
             Assert.Contains("Unknown installation type Gateway. Returning from InstallSynergisSettings.", m_log);
             Assert.Contains("UpgradeSynergisSettings: Start, installationType = (server)", m_log);
             Assert.Contains(m_log, l => l.Contains("No previous installation version found for Server installation. Upgrade will be skipped"));
+            Assert.Equal("5.7", PersistedCache.Current.Installations[InstallationType.Server].Version);
             Assert.False(Directory.Exists(s_cfg));
         }
 
@@ -263,13 +266,14 @@ namespace Tests
         }
 
         [Fact]
-        public void UpgradeOptionsFiles_CarriesUserOptionsToThisVersion_WithEventTypesRemapped()
+        public void UpgradeOptionsFiles_CarriesUserOptionsToThisVersion_WithEventTypesRemapped_AndSnapshotsAsVault()
         {
             string isolated = Path.Combine(s_localAppData, "IsolatedStorage", "a", "b");
             Directory.CreateDirectory(isolated);
             // Escaped and raw entries: 513 and 1795 are remapped to 516/7 and 1793/4, 1000 stays.
             File.WriteAllLines(Path.Combine(isolated, "EventsOptionsExtension.xml"),
                 new[] { "<Events>", "  &gt;513&lt;/EventType&gt;", "  <EventType>1795</EventType>", "  <EventType>1000</EventType>", "</Events>" });
+            File.WriteAllText(Path.Combine(isolated, "SnapshotOptionsExtension.xml"), "<SnapshotOptionsExtension><SnapshotFormat>Png</SnapshotFormat></SnapshotOptionsExtension>");
 
             InstallHelper.UpgradeOptionsFiles(InstallationType.Client);
 
@@ -277,6 +281,8 @@ namespace Tests
             var pairs = Regex.Matches(events, @"SubType&gt;(\d+)&lt;/SubType&gt;\s*&lt;Type&gt;(\d+)").Cast<Match>()
                 .Select(m => m.Groups[2].Value + "/" + m.Groups[1].Value);
             Assert.Equal(new[] { "516/7", "1793/4", "1000/0" }, pairs);
+            string vault = Path.Combine(s_localAppData, "Lantedor Security Center 5.12", "VaultOptionsExtension.xml");
+            Assert.Equal("Png", XDocument.Load(vault).Root.Element("VaultSnapshotFormat").Value);
             Assert.Contains("UpgradeOptionsFiles: Stopped.", m_log);
         }
 

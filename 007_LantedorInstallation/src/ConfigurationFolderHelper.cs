@@ -384,11 +384,11 @@ namespace Lantedor.Installation
                 foreach (string key in parentKey.GetSubKeyNames())
                 {
                     // If prefix is null or when we are enumerating "Security Center" key, prefix is empty
-                    if (string.IsNullOrEmpty(prefix) || key.StartsWith(prefix))
+                    if (string.IsNullOrEmpty(prefix) || key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     {
                         string verString = key;
                         // Remove the prefix
-                        if (!String.IsNullOrEmpty(prefix)) verString = key.Replace(prefix, String.Empty);
+                        if (!String.IsNullOrEmpty(prefix)) verString = key.Substring(prefix.Length);
 
                         try
                         {

@@ -267,9 +267,9 @@ namespace Lantedor.Installation.Upgrades
 							{
 								if (new FileInfo(filePath).Name.ToLower() == "SnapshotOptionsExtension.xml".ToLower())
 								{
-									// Recopy the file under another name and another path
+									// Recopy the file under another name in the same folder
 									// Take the file start from his 'SnapshotOptionsExtension': account for the <User> tag when converting a client to admin console
-									string userVaultFilePath = filePath.ToLower().Replace("snapshotoptionsextension.xml", "VaultOptionsExtension.xml");
+									string userVaultFilePath = Path.Combine(Path.GetDirectoryName(filePath), "VaultOptionsExtension.xml");
 
 									File.Copy(filePath, userVaultFilePath, true);// Rename and replace
 
