@@ -5,8 +5,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace UpdateService
 {
@@ -90,13 +92,31 @@ namespace UpdateService
                 return;
             }
             Directory.CreateDirectory(folder);
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout \"{stem}.key\" -out \"{stem}.pem\"");
+            // HttpListener hands the key to Mono's TLS library with each part padded to its full
+            // length, and that library refuses a part whose padding is not a minimal integer: make
+            // keys until none is short.
+            do
+            {
+                Run("openssl", $"genrsa -traditional -out \"{stem}.key\" 2048");
+            }
+            while (!FullLength(Run("openssl", $"asn1parse -in \"{stem}.key\"")));
+            Run("openssl", $"req -x509 -key \"{stem}.key\" -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost -out \"{stem}.pem\"");
             Run("openssl", $"rsa -in \"{stem}.key\" -outform PVK -pvk-none -out \"{stem}.pvk\"");
             Run("cert-sync", $"--user \"{stem}.pem\"");
             Run("openssl", $"x509 -in \"{stem}.pem\" -outform DER -out \"{stem}.cer\"");
         }
 
-        private static void Run(string fileName, string arguments)
+        /// <summary>
+        /// The INTEGERs of an RSA private key as asn1parse prints them (without sign byte):
+        /// version, n, e, d, p, q, dp, dq, qinv; d is as long as n, the others half of it.
+        /// </summary>
+        private static bool FullLength(string asn1)
+        {
+            int[] lengths = Regex.Matches(asn1, @"INTEGER\s*:(\w+)").Cast<Match>().Select(m => m.Groups[1].Value.Length / 2).ToArray();
+            return lengths[3] == lengths[1] && lengths.Skip(4).All(length => length == lengths[1] / 2);
+        }
+
+        private static string Run(string fileName, string arguments)
         {
             var startInfo = new ProcessStartInfo(fileName, arguments)
             {
@@ -112,6 +132,7 @@ namespace UpdateService
                 {
                     throw new InvalidOperationException($"{fileName} {arguments} failed: {output}");
                 }
+                return output;
             }
         }
     }
