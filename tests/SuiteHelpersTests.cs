@@ -46,7 +46,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CheckWindowsDesktopRuntime_ReadsTheUninstallEntryOfThatVersionAndBitness()
+        public void CheckWindowsDesktopRuntime_ReadsTheUninstallEntriesOfThatLineAndBitness()
         {
             AddUninstallEntry("{DesktopX64}", "Microsoft Windows Desktop Runtime - 6.0.9 (x64)", "6.0.9.31619");
             AddUninstallEntry("{DesktopX86}", "Microsoft Windows Desktop Runtime - 6.0.8 (x86)", "6.0.8.31518");
@@ -56,6 +56,10 @@ namespace Tests
 
             Assert.Equal("1", m_suite.GetProperty("WINDESKTOPRUNTIME6_64INSTALLED"));
             Assert.Equal("0", m_suite.GetProperty("WINDESKTOPRUNTIME6_86INSTALLED"));
+
+            AddUninstallEntry("{DesktopX86Later}", "Microsoft Windows Desktop Runtime - 6.0.12 (x86)", "6.0.12.32510");
+            m_entryPoints.CheckWindowsDesktopRuntime6(m_suite.ComObject);
+            Assert.Equal("1", m_suite.GetProperty("WINDESKTOPRUNTIME6_86INSTALLED"));
         }
 
         [Fact]
@@ -82,9 +86,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ErrorPaths_TwoPartVersionAndMissingKeyAreLoggedNotThrown()
+        public void ErrorPaths_EmptyVersionAndMissingKeyAreLoggedNotThrown()
         {
-            m_suite.Properties["NETCORE8VERSION"] = "8.0";
+            m_suite.Properties["NETCORE8VERSION"] = string.Empty;
             m_entryPoints.CheckNetRuntime8(m_suite.ComObject);
             Assert.Contains(m_suite.Log, line => line.StartsWith("CheckNetRuntime: Exception:"));
             Assert.Equal(string.Empty, m_suite.GetProperty("NETCORE8_64INSTALLED"));

@@ -20,8 +20,7 @@ namespace Lantedor.Installers.SuiteHelpers
                 string versionToCheck = suiteExtension.get_Property(definedNet.Versionprop);
                 suiteExtension.LogInfo($"CheckNetRuntime: Version to check for is: {versionToCheck}");
                 // Only Major, Minor and Build are passed on, so a fourth part is dropped. A
-                // two-part value such as "8.0" gives Build -1, and the Version constructor used by
-                // the helper throws on that.
+                // two-part value such as "8.0" gives Build -1, which the helper reads as 0.
                 Version version = new Version(versionToCheck);
 
                 // Check x86 regardless of what OS we are running on.
@@ -49,13 +48,13 @@ namespace Lantedor.Installers.SuiteHelpers
         private static void CheckNetCoreRegistry(ISuiteExtension suiteExtension, RegistryView registryView, string bitness, string propertyName, int major, int minor, int build)
         {
             suiteExtension.set_Property(propertyName, "0");
-            Version NetVersionToCheckFor = new Version(major, minor, build);
+            Version NetVersionToCheckFor = new Version(major, minor, Math.Max(build, 0));
             try
             {
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
                 // The installed runtimes are stored as value names under this key, not as subkeys,
                 // which is why GetValueNames is used below.
-                RegistryKey netCoreKey = baseKey.OpenSubKey($@"SOFTWARE\dotnet\Setup\InstalledVersions\{bitness}\sharedfx\Microsoft.NETCore.App");
+                using RegistryKey netCoreKey = baseKey.OpenSubKey($@"SOFTWARE\dotnet\Setup\InstalledVersions\{bitness}\sharedfx\Microsoft.NETCore.App");
                 if (netCoreKey == null)
                 {
                     suiteExtension.LogInfo($@"CheckNetCoreRegistry: Registry key 'SOFTWARE\dotnet\Setup\InstalledVersions\{bitness}\sharedfx\Microsoft.NETCore.App' not found!");
@@ -122,17 +121,17 @@ namespace Lantedor.Installers.SuiteHelpers
         }
 
         /// <summary>
-        /// Searches the 32-bit uninstall key for an entry whose DisplayName names the exact
-        /// required version and bitness, then compares its DisplayVersion.
+        /// Searches the 32-bit uninstall key for an entry whose DisplayName names the required
+        /// major.minor line and bitness, then compares its DisplayVersion.
         /// </summary>
         private static void CheckWindowsDesktopRuntimeRegistry(ISuiteExtension suiteExtension, string bitness, string propertyName, int major, int minor, int build)
         {
             suiteExtension.set_Property(propertyName, "0");
-            Version NetVersionToCheckFor = new Version(major, minor, build);
+            Version NetVersionToCheckFor = new Version(major, minor, Math.Max(build, 0));
             try
             {
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                RegistryKey netCoreKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+                using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using RegistryKey netCoreKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
                 if (netCoreKey == null)
                 {
                     suiteExtension.LogInfo(@"CheckWindowsDesktopRuntimeRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' not found!");
@@ -141,14 +140,13 @@ namespace Lantedor.Installers.SuiteHelpers
                 suiteExtension.LogInfo(@"CheckWindowsDesktopRuntimeRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' found.");
                 foreach (string subKeyName in netCoreKey.GetSubKeyNames())
                 {
-                    RegistryKey subKey = netCoreKey.OpenSubKey(subKeyName);
+                    using RegistryKey subKey = netCoreKey.OpenSubKey(subKeyName);
                     if (subKey != null)
                     {
                         var displayName = (string)subKey.GetValue("DisplayName");
-                        // The DisplayName must contain the full major.minor.build plus "(x86)" or
-                        // "(x64)", so an entry for a later patch of the same line is not selected
-                        // here.
-                        if (displayName != null && displayName.StartsWith("Microsoft Windows Desktop Runtime - ") && displayName.Contains($"Microsoft Windows Desktop Runtime - {NetVersionToCheckFor.Major}.{NetVersionToCheckFor.Minor}.{NetVersionToCheckFor.Build} ({bitness})"))
+                        // The DisplayName must name the required major.minor line plus "(x86)" or
+                        // "(x64)"; the DisplayVersion then decides the patch.
+                        if (displayName != null && displayName.StartsWith("Microsoft Windows Desktop Runtime - ") && displayName.Contains($"Microsoft Windows Desktop Runtime - {NetVersionToCheckFor.Major}.{NetVersionToCheckFor.Minor}.") && displayName.Contains($"({bitness})"))
                         {
                             suiteExtension.LogInfo($"CheckWindowsDesktopRuntimeRegistry: subkeyName is {subKeyName} DisplayName is: {displayName}");
                             // A missing or unparsable DisplayVersion throws, and the outer catch
@@ -207,9 +205,9 @@ namespace Lantedor.Installers.SuiteHelpers
             suiteExtension.set_Property(propertyName, "0");
             try
             {
-                var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
                 string folder = $"v{major}.{minor}";
-                var netCoreKey = baseKey.OpenSubKey($@"SOFTWARE\Microsoft\ASP.NET Core\Shared Framework\{folder}");
+                using var netCoreKey = baseKey.OpenSubKey($@"SOFTWARE\Microsoft\ASP.NET Core\Shared Framework\{folder}");
                 if (netCoreKey == null)
                 {
                     suiteExtension.LogInfo($@"CheckAspNetCoreRegistry: Registry key 'SOFTWARE\Microsoft\ASP.NET Core\Shared Framework\{folder}' not found!");
@@ -218,7 +216,7 @@ namespace Lantedor.Installers.SuiteHelpers
                 suiteExtension.LogInfo($@"CheckAspNetCoreRegistry: Registry key 'SOFTWARE\Microsoft\ASP.NET Core\Shared Framework\{folder}' found.");
                 // A subkey name that is not a valid version makes the Version constructor throw,
                 // so the flag stays "0" even if another subkey would match.
-                if (netCoreKey.GetSubKeyNames().Select(subkey => new Version(subkey)).Any(v => v.CompareTo(new Version(major, minor, build)) >= 0))
+                if (netCoreKey.GetSubKeyNames().Select(subkey => new Version(subkey)).Any(v => v.CompareTo(new Version(major, minor, Math.Max(build, 0))) >= 0))
                 {
                     suiteExtension.set_Property(propertyName, "1");
                     suiteExtension.LogInfo($"CheckAspNetCoreRegistry: Installed version is greater or equal to the version to check for: {major}.{minor}.{build}");
@@ -260,8 +258,8 @@ namespace Lantedor.Installers.SuiteHelpers
             suiteExtension.set_Property(propertyName, "0");
             try
             {
-                var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                var netCoreKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+                using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using var netCoreKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
                 if (netCoreKey == null)
                 {
                     suiteExtension.LogInfo($@"CheckNetCoreWinServerHostingRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' not found!");
@@ -270,7 +268,7 @@ namespace Lantedor.Installers.SuiteHelpers
                 suiteExtension.LogInfo($@"CheckNetCoreWinServerHostingRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' found.");
                 foreach (string subKeyName in netCoreKey.GetSubKeyNames())
                 {
-                    RegistryKey subKey = netCoreKey.OpenSubKey(subKeyName);
+                    using RegistryKey subKey = netCoreKey.OpenSubKey(subKeyName);
                     if (subKey != null)
                     {
                         var displayName = (string)subKey.GetValue("DisplayName");
