@@ -54,6 +54,7 @@ namespace Tests
             string gone = Path.Combine(m_folder, "gone");
             Register("11111111222233334444555555555510", "AAAAAAAABBBBCCCCDDDDEEEEEEEEEE10", "Client", Touch(@"Installer/1.msi"), gone);
             Register("11111111222233334444555555555520", "AAAAAAAABBBBCCCCDDDDEEEEEEEEEE20", "Server", Path.Combine(gone, "2.msi"), gone);
+            Register("11111111222233334444555555555520", "AAAAAAAABBBBCCCCDDDDEEEEEEEEEE21", "Server Docs", Touch(@"Installer/21.msi"), gone);
             Register("11111111222233334444555555555530", "AAAAAAAABBBBCCCCDDDDEEEEEEEEEE30", "Tools", Path.Combine(gone, "3.msi"), gone);
             File.WriteAllText(Touch("support/UpgradeAndParcelCodes.json"), @"{ ""ParcelsToTreat"": [
                 { ""Name"": ""Client"", ""ParcelCode"": ""P1"", ""UpgradeCode"": ""{11111111-2222-3333-4444-555555555501}"" },
@@ -107,11 +108,10 @@ namespace Tests
             Register("11111111222233334444555555555530", "AAAAAAAABBBBCCCCDDDDEEEEEEEEEE30", "NoFolder", cached, Path.Combine(m_folder, "nowhere"));
 
             Assert.Null(WinInstallCacheHelperInternals.TreatUpgradeCode("{11111111-2222-3333-4444-555555555501}", out _));
-            MissingMsiDetails upper = WinInstallCacheHelperInternals.TreatUpgradeCode("{11111111-2222-3333-4444-555555555502}", out _).Single();
+            Assert.Null(WinInstallCacheHelperInternals.TreatUpgradeCode("{11111111-2222-3333-4444-555555555502}", out _));
             MissingMsiDetails noFolder = WinInstallCacheHelperInternals.TreatUpgradeCode("{11111111-2222-3333-4444-555555555503}", out _).Single();
 
-            Assert.Equal(("Upper", "5.9.3.0", cached), (upper.ProductName, upper.ProductVersion, upper.MsiPathName));
-            Assert.Equal("NoFolder", noFolder.ProductName);
+            Assert.Equal(("NoFolder", "5.9.3.0", cached), (noFolder.ProductName, noFolder.ProductVersion, noFolder.MsiPathName));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -75,14 +76,14 @@ namespace Lantedor.InstallTroubleShooting.InstallerCacheHelper
 
             foreach (var product in relatedProducts)
             {
-                // Each product overwrites information, so the caller receives only the report of
-                // the last product processed.
-                var detected = ProcessProductInstallation(product, out information);
+                // Each product's report is appended, so the caller receives the reports of all.
+                var detected = ProcessProductInstallation(product, out var productInformation);
+                information += productInformation;
                 if (detected == null)
                 {
                     // A null from ProcessProductInstallation means this product still has a
-                    // source, and it makes the whole call return null at that point.
-                    return null;
+                    // source, so it is not counted as missing.
+                    continue;
                 }
                 if (detecteds == null)
                 {
@@ -151,9 +152,8 @@ namespace Lantedor.InstallTroubleShooting.InstallerCacheHelper
             }
 
             var installSourceFilesInfo = installSourceDirInfo.GetFiles();
-            // The extension match is case-sensitive, so a folder containing only ".MSI" files
-            // counts as having no msi.
-            var foundMsis = (from x in installSourceFilesInfo where x.Extension == ".msi" select x.Name).ToList();
+            // The extension match ignores case, as Windows file names do.
+            var foundMsis = (from x in installSourceFilesInfo where string.Equals(x.Extension, ".msi", StringComparison.OrdinalIgnoreCase) select x.Name).ToList();
 
             return (foundMsis.Count > 0);
         }
@@ -183,7 +183,7 @@ namespace Lantedor.InstallTroubleShooting.InstallerCacheHelper
                     string.Format(
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\{0}\InstallProperties",
                         compressedProductCode);
-                var userDataProductSubKey = localMachine.OpenSubKey(installerPath, false);
+                using var userDataProductSubKey = localMachine.OpenSubKey(installerPath, false);
                 if (userDataProductSubKey == null)
                 {
                     // If the key is absent, both outputs stay empty, and the caller reports the
