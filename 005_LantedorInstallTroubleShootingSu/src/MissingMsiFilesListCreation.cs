@@ -105,10 +105,9 @@ namespace Lantedor.InstallTroubleShooting.SuiteActions
                     suiteExtension.LogInfo(arrayBuilder.ToString());
                     suiteExtension.set_Property("MISSINGMSIFILES", arrayBuilder.ToString());
 
-                    // Date parts are appended without padding, so 3 Jan at 04:05:06 gives "2024134
-                    // 56"-style runs like "202413456". Different times can yield the same name,
-                    // and the writer appends rather than overwrites.
-                    string filename = "MissingMsiFilesInfo_" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day + DateTime.Now.Hour + DateTime.Now.Minute + DateTime.Now.Second + ".txt";
+                    // Date parts are padded, so 3 Jan 2024 at 04:05:06 gives "20240103040506"; the
+                    // writer appends rather than overwrites.
+                    string filename = "MissingMsiFilesInfo_" + DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt";
                     string? isLogDir = suiteExtension.get_Property("ISLogDir");
 
                     // A missing or blank log folder property falls back to the user's temp folder,
