@@ -52,9 +52,9 @@ namespace Tests
                 using (var service = new UpdateServiceProcess("[]"))
                 using (var client = new Client())
                 {
-                    var ex = Assert.Throws<Exception>(() => client.NotifyScInstallationCompleteWithPassword(s_arguments));
+                    var ex = Assert.Throws<DrabetiaApiException>(() => client.NotifyScInstallationCompleteWithPassword(s_arguments));
 
-                    Assert.Equal(401, Assert.IsType<DrabetiaApiException>(ex.InnerException).HttpCode);
+                    Assert.Equal(401, ex.HttpCode);
                     Assert.False(File.Exists(service.RecordFile));
                 }
             }

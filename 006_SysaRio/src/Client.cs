@@ -48,6 +48,10 @@ namespace SysaRio
             {
                 throw new DrabetiaCommunicationException("Unable to contact DRABETIA", ex);
             }
+            catch (DrabetiaApiException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 throw new Exception("An error occurred while contacting DRABETIA", ex);
