@@ -195,9 +195,13 @@ namespace ConfigurationUpdater.Upgrades.Video
                     break;
             }
 
-            // An unrecognised file name gives an empty array, so elementPaths[0] below throws
-            // IndexOutOfRangeException and nothing catches it.
+            // An unrecognised file name gives an empty array: it has no GConfig file, so nothing is written.
             string[] elementPaths = oldAppConfigElement.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (elementPaths.Length == 0)
+            {
+                LoggerErrorTrace($"No GConfig file is known for '{filename}'");
+                return;
+            }
 
             //Write the settings in its new location
             var gConfigFullname = Path.Combine(installationFolder, "ConfigurationFiles", destinationFilename);
