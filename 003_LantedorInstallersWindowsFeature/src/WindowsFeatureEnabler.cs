@@ -183,7 +183,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
             // key, not the WOW6432Node copy.
             using (RegistryKey view64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                RegistryKey versionKey = view64.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+                using RegistryKey versionKey = view64.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
                 // A missing key or a non-string value gives null, which counts as not a client OS.
                 string installType = versionKey?.GetValue("InstallationType") as string;
                 // Exact, case-sensitive match; any other InstallationType, such as a server type,
@@ -207,7 +207,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
             bool result = false;
             using (RegistryKey view64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                RegistryKey versionKey = view64.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"); //Use the 64-bit key.
+                using RegistryKey versionKey = view64.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"); //Use the 64-bit key.
                 string productName = versionKey?.GetValue("ProductName") as string;
                 // Substring match, so any ProductName containing "Embedded" counts.
                 if (productName != null && productName.Contains("Embedded"))
@@ -229,7 +229,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
             bool result = false;
             using (RegistryKey view64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                RegistryKey versionKey = view64.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"); //Use the 64-bit key.
+                using RegistryKey versionKey = view64.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"); //Use the 64-bit key.
                 string productName = versionKey?.GetValue("ProductName") as string;
 
                 //Windows Embedded Standard or
@@ -293,7 +293,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
         {
             bool failed = false;
             bool needRebootToComplete = false;
-            Process installFeature = new Process();
+            using Process installFeature = new Process();
             // Sysnative lets a 32-bit process reach the 64-bit dism.exe instead of being
             // redirected to SysWOW64; dism must match the OS bitness to service it.
             string enableFeaturePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Sysnative", "dism.exe");
