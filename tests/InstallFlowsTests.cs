@@ -106,7 +106,8 @@ namespace Tests
         public void Setup_BacksUpTheConfigurationOnce_RewritesALeftoverCache_AndCleanupErasesIt()
         {
             Directory.CreateDirectory(s_cfg);
-            Directory.CreateDirectory(s_cfg + "_1");
+            // Only the second backup is left, so the count (1) names a taken folder.
+            Directory.CreateDirectory(s_cfg + "_2");
             // An uninstall that never reached Cleanup left its cache with setup=false; "true" is one
             // character shorter.
             PersistedCache.Current.Installations.Add(InstallationType.UninstallCommon, new PersistedCache.InstallationInformation { Version = "5.10" });
@@ -119,7 +120,7 @@ namespace Tests
             m_helper.Setup();
 
             Assert.False(Directory.Exists(s_cfg));
-            Assert.True(Directory.Exists(s_cfg + "_2"));
+            Assert.True(Directory.Exists(s_cfg + "_3"));
             XElement cache = XDocument.Load(s_cacheFile).Root;
             Assert.Equal("true", cache.Element("setup").Value);
             Assert.Equal("5.10", cache.Descendants("version").Single().Value);

@@ -70,7 +70,7 @@ namespace Lantedor.Installation
         /// <summary>
         /// Renames the folder to the next free numbered suffix; with "Config_1" and "Config_2"
         /// present, "Config" becomes "Config_3". The count includes any folder matching the
-        /// pattern, so a suffix can collide and MoveTo would throw.
+        /// pattern, so a taken suffix (only "Config_2" left) moves on to the next free one.
         /// </summary>
         public static void Backup(string directoryrPath)
         {
@@ -84,6 +84,7 @@ namespace Lantedor.Installation
             //Get number of backup directory
             var listOfDirectory = srcDirectory.Parent.EnumerateDirectories($"{srcDirectoryName}_*", SearchOption.TopDirectoryOnly);
             int numbeOfBackupDirectory = listOfDirectory.Count();
+            while (Directory.Exists(Path.Combine(srcDirectory.Parent.FullName, $"{srcDirectory.Name}_{numbeOfBackupDirectory + 1}"))) numbeOfBackupDirectory++;
             srcDirectory.MoveTo(Path.Combine(srcDirectory.Parent.FullName, $"{srcDirectory.Name}_{++numbeOfBackupDirectory}"));
         }
 
@@ -209,8 +210,8 @@ namespace Lantedor.Installation
                 }
             }
 
-            // The order is by string, not by version, so "5.10" sorts before "5.9".
-            foreach (var installedVersion in installedVersions.OrderByDescending(c => c.ToString()))
+            // The order is by version, newest first, so 5.10 comes before 5.9.
+            foreach (var installedVersion in installedVersions.OrderByDescending(c => c))
             {
                 try
                 {
@@ -511,11 +512,12 @@ namespace Lantedor.Installation
                                         string majorMinor = matches[0].Groups["majorminor"].Value;
                                         string minorBuild = matches[0].Groups["minorbuild"].Value;
                                         // The first digit is taken as the major version and the
-                                        // remaining digits as the minor, so "55.1" gives 5.5 and
-                                        // "5.1" gives 5.1.
+                                        // remaining digits as the minor, so "55.1" gives 5.5,
+                                        // "5.1" gives 5.1 and a whole number "6" gives 6.0.
                                         string major = majorMinor.Substring(0, 1);
                                         string minor = majorMinor.Substring(1);
                                         if (minor == string.Empty) minor = minorBuild;
+                                        if (minor == string.Empty) minor = "0";
                                         // Only the last version element matched is kept, because
                                         // the loop keeps reading after a match.
                                         result = major + "." + minor;
