@@ -13,8 +13,8 @@ namespace Lantedor.Installation
 
         /// <summary>
         /// Returns AlreadyThere without changes when an ACL exists and replaceIfExists is false, or
-        /// when the existing SDDL already matches. Otherwise it sets the ACL, and any other query
-        /// error gives Failure.
+        /// when the existing SDDL already matches. Otherwise it deletes an existing ACL and sets
+        /// this one, and any other query error gives Failure.
         /// </summary>
         public static ConfigStatus AddUrlAcls(string prefix, bool replaceIfExists = false)
         {
@@ -54,6 +54,9 @@ namespace Lantedor.Installation
                             // Param of the returned structure holds the SDDL string, which is
                             // compared exactly against the one this class sets.
                             if (UrlAclSidEveryone == sidfromquery) return ConfigStatus.AlreadyThere;
+                            // Another SDDL: the entry goes first, as the set call fails on an
+                            // existing one.
+                            HttpDeleteServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref queryInfo, Marshal.SizeOf(queryInfo), IntPtr.Zero);
                         }
                         break;
                     default:
@@ -65,8 +68,8 @@ namespace Lantedor.Installation
                     Key = prefixData.Data,
                     Param = sddl.Data
                 };
-                // When the entry already exists with a different SDDL, this set call can fail,
-                // which is reported as Failure.
+                // A set call that fails (e.g. the entry could not be deleted) is reported as
+                // Failure.
                 int retValueSet = HttpSetServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref httpAclSet, Marshal.SizeOf(httpAclSet), IntPtr.Zero);
                 if (retValueSet == 0) return ConfigStatus.Added;
                 return ConfigStatus.Failure;
@@ -112,6 +115,9 @@ namespace Lantedor.Installation
 
         [DllImport("httpapi.dll", SetLastError = true)]
         private static extern int HttpSetServiceConfiguration(IntPtr ServiceIntPtr, HttpServiceConfigId ConfigId, ref HTTP_SERVICE_CONFIG_URLACL_SET pConfigInformation, int ConfigInformationLength, IntPtr pOverlapped);
+
+        [DllImport("httpapi.dll", SetLastError = true)]
+        private static extern int HttpDeleteServiceConfiguration(IntPtr ServiceIntPtr, HttpServiceConfigId ConfigId, ref HTTP_SERVICE_CONFIG_URLACL_SET pConfigInformation, int ConfigInformationLength, IntPtr pOverlapped);
 
         [DllImport("httpapi.dll", SetLastError = true)]
         private static extern int HttpQueryServiceConfiguration(IntPtr ServiceIntPtr, HttpServiceConfigId ConfigId, ref HTTP_SERVICE_CONFIG_URLACL_QUERY query, int queryLen, IntPtr outputBuffer, int outputBufferSize, out int expectedBufferSize, IntPtr pOverlapped);

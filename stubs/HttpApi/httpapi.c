@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Windows DLL httpapi.dll (HTTP Server API), its URL ACL part as
  * Lantedor.Installation.HttpSysHelper calls it: HttpInitialize, HttpTerminate,
- * HttpSetServiceConfiguration and HttpQueryServiceConfiguration (exact query) with
- * HttpServiceConfigUrlAclInfo. Windows keeps the URL reservations machine-wide; here they are a
+ * HttpSetServiceConfiguration, HttpDeleteServiceConfiguration and HttpQueryServiceConfiguration
+ * (exact query) with HttpServiceConfigUrlAclInfo. Windows keeps the URL reservations machine-wide; here they are a
  * text file beside Mono's emulated machine registry, $MONO_REGISTRY_PATH/httpapi-urlacl.txt
  * (Mono's default /etc/mono/registry when unset), one "<url prefix><TAB><SDDL>" line (UTF-8) each.
  * Strings cross the boundary as UTF-16 (PWSTR) and the structures keep the Windows layout.
@@ -257,6 +257,71 @@ uint32_t HttpSetServiceConfiguration(void *serviceHandle, int32_t configId, void
     free(existing);
     free(url);
     free(sddl);
+    return result;
+}
+
+/* Deletes the reservation of the URL prefix, whatever its SDDL (as "netsh http delete urlacl"). */
+uint32_t HttpDeleteServiceConfiguration(void *serviceHandle, int32_t configId, void *configInformation,
+                                        uint32_t configInformationLength, void *overlapped)
+{
+    if (s_configInitialized == 0)
+    {
+        return ERROR_DLL_INIT_FAILED;
+    }
+    if (configId != HttpServiceConfigUrlAclInfo)
+    {
+        return ERROR_NOT_SUPPORTED;
+    }
+    HTTP_SERVICE_CONFIG_URLACL_SET *set = configInformation;
+    if (serviceHandle != NULL || overlapped != NULL || set == NULL || configInformationLength < sizeof *set
+        || set->pUrlPrefix == NULL)
+    {
+        return ERROR_INVALID_PARAMETER;
+    }
+    char *url = ToUtf8(set->pUrlPrefix);
+    char *existing = url != NULL ? FindAcl(url) : NULL;
+    uint32_t result = NO_ERROR;
+    if (existing == NULL)
+    {
+        result = ERROR_FILE_NOT_FOUND;
+    }
+    else
+    {
+        /* The other lines are kept in memory, then written back over the file. */
+        char path[4096];
+        FILE *file = fopen(AclFile(path, sizeof path, 0), "r");
+        char *kept = NULL;
+        size_t keptSize = 0;
+        FILE *out = open_memstream(&kept, &keptSize);
+        char *line = NULL;
+        size_t size = 0;
+        size_t urlLength = strlen(url);
+        while (file != NULL && getline(&line, &size, file) != -1)
+        {
+            if (strncmp(line, url, urlLength) != 0 || line[urlLength] != '\t')
+            {
+                fputs(line, out);
+            }
+        }
+        free(line);
+        if (file != NULL)
+        {
+            fclose(file);
+        }
+        fclose(out);
+        file = fopen(path, "w");
+        if (file == NULL || fwrite(kept, 1, keptSize, file) != keptSize)
+        {
+            result = ERROR_ACCESS_DENIED;
+        }
+        if (file != NULL && fclose(file) != 0)
+        {
+            result = ERROR_ACCESS_DENIED;
+        }
+        free(kept);
+    }
+    free(existing);
+    free(url);
     return result;
 }
 
