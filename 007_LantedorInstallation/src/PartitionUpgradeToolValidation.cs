@@ -54,9 +54,9 @@ namespace Lantedor.Installation
 
             string countPrivateLogicalEntitiesQuery = string.Format(
                 "SELECT COUNT(Guid) from Entity WHERE Type IN ( {0} ) " +
-                "AND (Section <> '{1}' AND Section IS NOT NULL) OR " +
+                "AND ((Section <> '{1}' AND Section IS NOT NULL) OR " +
                 "(Section2 <> '{1}' AND Section2 IS NOT NULL) OR " +
-                "(Section3 <> '{1}' AND Section3 IS NOT NULL)", ids, section1Guid);
+                "(Section3 <> '{1}' AND Section3 IS NOT NULL))", ids, section1Guid);
 
             using (SqlCommand cmd = new SqlCommand(countPrivateLogicalEntitiesQuery, connection))
             {
