@@ -266,6 +266,9 @@ namespace Lantedor.Installation
             if (disposing)
             {
                 DisposeResolveEventsHandlers();
+                Trace.Listeners.Remove(this);
+                ConfigurationFolderHelper.LogMessage -= ProductUpgradeItemLogMessage;
+                InstallationFolderHelper.LogMessage -= ProductUpgradeItemLogMessage;
             }
         }
 
@@ -1935,8 +1938,8 @@ namespace Lantedor.Installation
             SanitizeMsiString(ref installationType);
 
             // When no version is given, it is taken from the folder name. "Lantedor Security Center
-            // 5.10" gives "5.10". A name with no minor part gives "5.", which Version.Parse
-            // rejects.
+            // 5.10" gives "5.10". A name with no minor part, "Lantedor Security Center 6", gives
+            // "6.0".
             if (string.IsNullOrEmpty(previousVersion) && !string.IsNullOrEmpty(previousPath))
             {
                 Regex regex = new Regex(
@@ -1946,7 +1949,7 @@ namespace Lantedor.Installation
                 var match = regex.Match(previousPath);
                 if (match.Success)
                 {
-                    previousVersion = $"{match.Groups["majorbuild"].Value}.{match.Groups["minorbuild"].Value}";
+                    previousVersion = $"{match.Groups["majorbuild"].Value}.{(match.Groups["minorbuild"].Success ? match.Groups["minorbuild"].Value : "0")}";
                     Log($"SetPreviousInstallationPath: previousPath ({previousPath}) is set and computed the previousVersion ({previousVersion})");
                 }
                 else
@@ -2595,7 +2598,7 @@ namespace Lantedor.Installation
                 var accessDoc = XDocument.Load(directoryGconfigFile);
                 // The folder annotation lets SetNodeAttribute find split-out configSource files
                 // next to this document.
-                accessDoc.AddAnnotation(oldVersionPath);
+                accessDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Channel node", directoryGconfigFile));
                 XElement channel = GetElement(accessDoc, "Channel");
@@ -2696,7 +2699,7 @@ namespace Lantedor.Installation
                 RegistryAttributeParser.LoadObjectFromRegistry(cc);
 
                 XDocument srvAccessDoc = System.Xml.Linq.XDocument.Load(accessGconfigFile);
-                srvAccessDoc.AddAnnotation(oldVersionPath);
+                srvAccessDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Database node", accessGconfigFile));
                 XElement database2 = GetElement(srvAccessDoc, "Database");
@@ -2781,7 +2784,7 @@ namespace Lantedor.Installation
                 RegistryAttributeParser.LoadObjectFromRegistry(wdc);
 
                 XDocument wdDoc = System.Xml.Linq.XDocument.Load(watchdogGconfigFile);
-                wdDoc.AddAnnotation(oldVersionPath);
+                wdDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Channel node", watchdogGconfigFile));
                 XElement wdChannel = GetElement(wdDoc, "Channel");
