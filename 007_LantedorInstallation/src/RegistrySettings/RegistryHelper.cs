@@ -157,8 +157,9 @@ namespace Lantedor.Installation.RegistrySettings
                             // skipped.
                             string strRegistryKeyPath = String.Format(SENTINEL_REGISTRY_PRODUCTPATH_STRINGFORMAT, versionCursor.Major, versionCursor.Minor);
                             strRegistryKeyPath = string.Format(@"{0}\{1}\{2}", @"Software\Lantedor", strRegistryKeyPath, "Common");
-                            // This handle is never disposed; only its null check is used.
-                            RegistryKey keySentinelMostRecent = keyRoot.OpenSubKey( strRegistryKeyPath );
+                            // Only the handle's null check is used; it is disposed at the end of
+                            // this block.
+                            using RegistryKey keySentinelMostRecent = keyRoot.OpenSubKey( strRegistryKeyPath );
 
                             // if the particular key we want has been found, we've got a winner 
                             if ( keySentinelMostRecent != null )
@@ -246,9 +247,9 @@ namespace Lantedor.Installation.RegistrySettings
                 }
 
                 // open target key... create if does not exist
-                RegistryKey targetKey     = rootKey.CreateSubKey(strTarget);
-                // CreateSubKey gives a writable key, creating it if needed; this handle is not
-                // disposed.
+                using RegistryKey targetKey = rootKey.CreateSubKey(strTarget);
+                // CreateSubKey gives a writable key, creating it if needed; the handle is
+                // disposed with the source key's.
                 object      oOldValueNew  = targetKey.GetValue(strTargetName);
                 
                 // override only if set and (not present or overwrite is true)
@@ -279,8 +280,9 @@ namespace Lantedor.Installation.RegistrySettings
             get
             {
                 // Has a product already installed, but not the current version
-                return Registry.LocalMachine.OpenSubKey(@"Software\Lantedor") != null
-                    && Registry.LocalMachine.OpenSubKey(@"Software\Lantedor\" + SENTINEL_REGISTRY_PRODUCTVERSION) == null;
+                using RegistryKey keyLantedor = Registry.LocalMachine.OpenSubKey(@"Software\Lantedor");
+                using RegistryKey keyCurrent = Registry.LocalMachine.OpenSubKey(@"Software\Lantedor\" + SENTINEL_REGISTRY_PRODUCTVERSION);
+                return keyLantedor != null && keyCurrent == null;
             }
         }
     }
