@@ -84,7 +84,10 @@ namespace Lantedor.Installation
             //Get number of backup directory
             var listOfDirectory = srcDirectory.Parent.EnumerateDirectories($"{srcDirectoryName}_*", SearchOption.TopDirectoryOnly);
             int numbeOfBackupDirectory = listOfDirectory.Count();
-            while (Directory.Exists(Path.Combine(srcDirectory.Parent.FullName, $"{srcDirectory.Name}_{numbeOfBackupDirectory + 1}"))) numbeOfBackupDirectory++;
+            while (Directory.Exists(Path.Combine(srcDirectory.Parent.FullName, $"{srcDirectory.Name}_{numbeOfBackupDirectory + 1}")))
+            {
+                numbeOfBackupDirectory++;
+            }
             srcDirectory.MoveTo(Path.Combine(srcDirectory.Parent.FullName, $"{srcDirectory.Name}_{++numbeOfBackupDirectory}"));
         }
 
