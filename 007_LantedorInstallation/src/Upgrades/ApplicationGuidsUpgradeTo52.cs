@@ -73,8 +73,7 @@ namespace Lantedor.Installation.Upgrades
             }
 
             string commonProgramDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            // If this folder is missing, GetDirectories throws and the whole step fails before any
-            // copy.
+            // A missing folder holds no files to copy.
             commonProgramDataFolder = Path.Combine(commonProgramDataFolder, IsolatedStorage);
 
             List<string> programDataSettingsFile = new List<string>();
@@ -82,7 +81,7 @@ namespace Lantedor.Installation.Upgrades
             // Each subfolder is searched recursively again by GetFiles, so a file in a nested
             // folder is listed once per parent and duplicates are possible; GetLatestConfigFiles
             // merges them by file name.
-            string[] directories = Directory.GetDirectories(commonProgramDataFolder, "*", SearchOption.AllDirectories);
+            string[] directories = Directory.Exists(commonProgramDataFolder) ? Directory.GetDirectories(commonProgramDataFolder, "*", SearchOption.AllDirectories) : new string[0];
             foreach (string directory in directories)
             {
                 List<string> filesRead = GetFiles(directory);
@@ -99,7 +98,7 @@ namespace Lantedor.Installation.Upgrades
             List<string> localApplicationDataSettingsFile = new List<string>();
 
             // The same missing-folder rule applies here as for the common folder.
-            directories = Directory.GetDirectories(commonLocalApplicationData, "*", SearchOption.AllDirectories);
+            directories = Directory.Exists(commonLocalApplicationData) ? Directory.GetDirectories(commonLocalApplicationData, "*", SearchOption.AllDirectories) : new string[0];
             foreach (string directory in directories)
             {
                 List<string> filesRead = GetFiles(directory);
@@ -243,7 +242,7 @@ namespace Lantedor.Installation.Upgrades
         private static string StripXmlNameSpaces(string xmlFileWithXmlNamespaces)
         {
             // REGEX: remove xmlns="XXX" value and himself.
-            return Regex.Replace(xmlFileWithXmlNamespaces, @"xmlns(:\w+)?="".+""", "");
+            return Regex.Replace(xmlFileWithXmlNamespaces, @"xmlns(:\w+)?=""[^""]*""", "");
         }
     }
 }
