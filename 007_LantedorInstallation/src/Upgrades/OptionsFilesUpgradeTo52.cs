@@ -947,14 +947,12 @@ namespace Lantedor.Installation.Upgrades
                             string target = targetFilePath;
                             try
                             {
-                                if (new FileInfo(target).Name.ToLower() == "EventsOptionsExtension.xml".ToLower())
+                                if (notInEx && new FileInfo(target).Name.ToLower() == "EventsOptionsExtension.xml".ToLower())
                                 {
                                     Log("Fixing EventsOptionsExtension.xml file");
                                     StringBuilder sb = new StringBuilder();
-                                    // Lines are read from the source file, not from the copy that
-                                    // may already exist at the target. When a target was already
-                                    // present and was not copied over, it is still replaced with
-                                    // text rebuilt from the older source.
+                                    // Only a target just copied is rebuilt, from the lines of its
+                                    // source file; a target that already existed is kept.
                                     string[] lines = File.ReadAllLines(filePath);
                                     foreach (var line in lines)
                                     {
@@ -1148,7 +1146,7 @@ namespace Lantedor.Installation.Upgrades
                             }
                         }
 
-                        // Copy errors for one profile are swallowed, so the remaining profiles are
+                        // Copy errors for one profile are logged, and the remaining profiles are
                         // still processed.
                         try
                         {
@@ -1157,8 +1155,9 @@ namespace Lantedor.Installation.Upgrades
                             string finalPath = Path.Combine(finalUserPath, "Lantedor Security Center 5.2");
                             CopyFiles(finalFiles, finalPath);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            Log("Exception while copying the options files of {0}: {1}", userFolder, ex.Message);
                         }
                     }
                 }
