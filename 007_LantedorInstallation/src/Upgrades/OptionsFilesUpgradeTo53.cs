@@ -80,7 +80,7 @@ namespace Lantedor.Installation.Upgrades
 
 							// this legacy file needs to be upgraded but when used internally we shouldnt 
 							// override the new version file of it since it may be newer than the legacy version
-							if (newFilePath.Contains("Patterns.xml") && !newFilePath.Contains("Patterns-upgraded.xml"))
+							if (newFilePath.Contains("Patterns.xml") && !newFilePath.Contains("Patterns-upgraded.xml") && !File.Exists(Path.Combine(newPath, "Patterns-upgraded.xml")))
 							{
 								Log($"Upgrading Patterns.xml '{filePath}' to '{newFilePath}'");
 								File.Copy(filePath, newFilePath, overwrite: true);
@@ -90,7 +90,7 @@ namespace Lantedor.Installation.Upgrades
 								// we need to make sure we upgrade it only once else our customization can get reset
 								// otherwise (on securityDesk open)
 								// create this file to mark the upgrade as done.
-								File.Create(Path.Combine(newPath, "Patterns-upgraded.xml"));
+								File.Create(Path.Combine(newPath, "Patterns-upgraded.xml")).Dispose();
 							}
 							else
 								File.Copy(filePath, newFilePath, overwrite: UserConfigToOverride.Contains(fileName));
@@ -281,7 +281,7 @@ namespace Lantedor.Installation.Upgrades
 										{
 											// An empty element is replaced with the user path;
 											// otherwise the text between the open and close tags
-											// is replaced. If those tags are missing, Substring
+											// is replaced. If those tags are missing, Remove
 											// throws and the catch keeps the text unchanged.
 											int userSnapshotStart = vaultFileXml.IndexOf("<SnapshotFolder />", StringComparison.InvariantCultureIgnoreCase);
 											if (userSnapshotStart != -1)
@@ -294,7 +294,7 @@ namespace Lantedor.Installation.Upgrades
 											{
 												int adminSnapshotStart = vaultFileXml.IndexOf("<SnapshotFolder>", StringComparison.InvariantCultureIgnoreCase) + "<SnapshotFolder>".Length;
 												int adminSnapshotEnd = vaultFileXml.IndexOf("</SnapshotFolder>", StringComparison.InvariantCultureIgnoreCase);
-												vaultFileXml = vaultFileXml.Replace(vaultFileXml.Substring(adminSnapshotStart, adminSnapshotEnd - adminSnapshotStart), pathOfTheOtherVersion);
+												vaultFileXml = vaultFileXml.Remove(adminSnapshotStart, adminSnapshotEnd - adminSnapshotStart).Insert(adminSnapshotStart, pathOfTheOtherVersion);
 											}
 										}
 										catch (Exception exc)
