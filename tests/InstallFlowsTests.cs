@@ -59,7 +59,9 @@ namespace Tests
             {
                 folders.AddRange(Directory.GetDirectories(s_localAppData).Where(d => Regex.IsMatch(Path.GetFileName(d), "^(IsolatedStorage|SynergisCache|Lantedor Security Center .*)$")));
             }
-            // The options-file steps leave an empty machine-wide 5.2 folder.
+            // The options-file test adds machine-wide workspace and Patterns files; the steps leave an empty 5.2 folder.
+            folders.AddRange(Directory.GetDirectories(s_commonAppData, "IsolatedStorage"));
+            Directory.GetDirectories(s_commonAppData, "Lantedor Security Center *").SelectMany(d => Directory.GetFiles(d, "*.Workspace.Settings").Concat(Directory.GetFiles(d, "Patterns*.xml"))).ToList().ForEach(File.Delete);
             folders.AddRange(Directory.GetDirectories(s_commonAppData, "Lantedor Security Center *").Where(d => !Directory.EnumerateFileSystemEntries(d).Any()));
             folders.ForEach(d => Directory.Delete(d, true));
         }
@@ -229,6 +231,11 @@ namespace Tests
             string isolated = Path.Combine(s_localAppData, "IsolatedStorage", "a", "b");
             Directory.CreateDirectory(isolated);
             File.WriteAllText(Path.Combine(isolated, "GeneralOptionsExtension.xml"), "<Options/>");
+            // The user's 5.2 events file already there is kept, not rebuilt from the older one.
+            File.WriteAllText(Path.Combine(isolated, "EventsOptionsExtension.xml"), "<EventType>513</EventType>");
+            string events52 = Path.Combine(s_localAppData, "Lantedor Security Center 5.2", "EventsOptionsExtension.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(events52));
+            File.WriteAllText(events52, "<Events/>");
 
             m_helper.Setup();
             m_helper.CacheConfigurationFiles(prev);
@@ -250,6 +257,7 @@ namespace Tests
             Assert.Equal(("5.10", prev), (server.Version, server.Root));
             Assert.True(File.Exists(Path.Combine(s_localAppData, "Lantedor Security Center 5.12", "GeneralOptionsExtension.xml")));
             Assert.Equal(2, File.ReadAllLines(s_aclFile).Length);
+            Assert.Equal("<Events/>", File.ReadAllText(events52));
         }
 
         [Fact]
@@ -268,6 +276,18 @@ namespace Tests
         [Fact]
         public void UpgradeOptionsFiles_CarriesUserOptionsToThisVersion_WithEventTypesRemapped_AndSnapshotsAsVault()
         {
+            // Before any per-user store: a machine-wide workspace file keeps its other attributes; the 5.7 client's Patterns.xml.
+            string common = Path.Combine(s_commonAppData, "IsolatedStorage", "c"), sc57 = Fresh.Folder();
+            Directory.CreateDirectory(common);
+            File.WriteAllText(Path.Combine(common, "SecurityDesk.Workspace.Settings"), "<W xmlns=\"urn:Lantedor.Synergis.Workspace\" Layout=\"2x2\"/>");
+            File.WriteAllText(Path.Combine(sc57, "Patterns.xml"), "<Patterns/>");
+            Seed(Registry.LocalMachine, @"Software\Lantedor\Security Center 5.7", ("InstallDir", sc57));
+            InstallHelper.UpgradeOptionsFiles(InstallationType.Client);
+            Assert.Equal("2x2", XDocument.Load(Path.Combine(s_commonAppData, "Lantedor Security Center 5.2", "SecurityDesk.Workspace.Settings")).Root.Attribute("Layout")?.Value);
+            // The user customises the 5.3 Patterns.xml; the next run keeps it.
+            string patterns = Path.Combine(s_commonAppData, "Lantedor Security Center 5.3", "Patterns.xml");
+            File.WriteAllText(patterns, "<Patterns>mine</Patterns>");
+
             string isolated = Path.Combine(s_localAppData, "IsolatedStorage", "a", "b");
             Directory.CreateDirectory(isolated);
             // Escaped and raw entries: 513 and 1795 are remapped to 516/7 and 1793/4, 1000 stays.
@@ -284,6 +304,7 @@ namespace Tests
             string vault = Path.Combine(s_localAppData, "Lantedor Security Center 5.12", "VaultOptionsExtension.xml");
             Assert.Equal("Png", XDocument.Load(vault).Root.Element("VaultSnapshotFormat").Value);
             Assert.Contains("UpgradeOptionsFiles: Stopped.", m_log);
+            Assert.Equal("<Patterns>mine</Patterns>", File.ReadAllText(patterns));
         }
 
         [Fact]
