@@ -2,9 +2,10 @@
  * Stand-in for the Windows DLL httpapi.dll (HTTP Server API), its URL ACL part as
  * Lantedor.Installation.HttpSysHelper calls it: HttpInitialize, HttpTerminate,
  * HttpSetServiceConfiguration, HttpDeleteServiceConfiguration and HttpQueryServiceConfiguration
- * (exact query) with HttpServiceConfigUrlAclInfo. Windows keeps the URL reservations machine-wide; here they are a
- * text file beside Mono's emulated machine registry, $MONO_REGISTRY_PATH/httpapi-urlacl.txt
- * (Mono's default /etc/mono/registry when unset), one "<url prefix><TAB><SDDL>" line (UTF-8) each.
+ * (exact query) with HttpServiceConfigUrlAclInfo. Windows keeps the URL reservations
+ * machine-wide; here they are a text file beside Mono's emulated machine registry,
+ * $MONO_REGISTRY_PATH/httpapi-urlacl.txt (Mono's default /etc/mono/registry when unset), one
+ * "<url prefix><TAB><SDDL>" line (UTF-8) each.
  * Strings cross the boundary as UTF-16 (PWSTR) and the structures keep the Windows layout.
  * Build: gcc -shared -fPIC -o libhttpapi.so httpapi.c (Mono loads it for "httpapi.dll").
  */
