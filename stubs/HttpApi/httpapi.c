@@ -280,36 +280,36 @@ uint32_t HttpDeleteServiceConfiguration(void *serviceHandle, int32_t configId, v
         return ERROR_INVALID_PARAMETER;
     }
     char *url = ToUtf8(set->pUrlPrefix);
-    char *existing = url != NULL ? FindAcl(url) : NULL;
-    uint32_t result = NO_ERROR;
-    if (existing == NULL)
+    uint32_t result = ERROR_FILE_NOT_FOUND;
+    /* One pass: the other lines are kept in memory, then written back over the file when the
+       reservation was among them. */
+    char path[4096];
+    FILE *file = url != NULL ? fopen(AclFile(path, sizeof path, 0), "r") : NULL;
+    char *kept = NULL;
+    size_t keptSize = 0;
+    FILE *out = open_memstream(&kept, &keptSize);
+    char *line = NULL;
+    size_t size = 0;
+    size_t urlLength = url != NULL ? strlen(url) : 0;
+    while (file != NULL && getline(&line, &size, file) != -1)
     {
-        result = ERROR_FILE_NOT_FOUND;
+        if (strncmp(line, url, urlLength) == 0 && line[urlLength] == '\t')
+        {
+            result = NO_ERROR;
+        }
+        else
+        {
+            fputs(line, out);
+        }
     }
-    else
+    free(line);
+    if (file != NULL)
     {
-        /* The other lines are kept in memory, then written back over the file. */
-        char path[4096];
-        FILE *file = fopen(AclFile(path, sizeof path, 0), "r");
-        char *kept = NULL;
-        size_t keptSize = 0;
-        FILE *out = open_memstream(&kept, &keptSize);
-        char *line = NULL;
-        size_t size = 0;
-        size_t urlLength = strlen(url);
-        while (file != NULL && getline(&line, &size, file) != -1)
-        {
-            if (strncmp(line, url, urlLength) != 0 || line[urlLength] != '\t')
-            {
-                fputs(line, out);
-            }
-        }
-        free(line);
-        if (file != NULL)
-        {
-            fclose(file);
-        }
-        fclose(out);
+        fclose(file);
+    }
+    fclose(out);
+    if (result == NO_ERROR)
+    {
         file = fopen(path, "w");
         if (file == NULL || fwrite(kept, 1, keptSize, file) != keptSize)
         {
@@ -319,9 +319,8 @@ uint32_t HttpDeleteServiceConfiguration(void *serviceHandle, int32_t configId, v
         {
             result = ERROR_ACCESS_DENIED;
         }
-        free(kept);
     }
-    free(existing);
+    free(kept);
     free(url);
     return result;
 }
