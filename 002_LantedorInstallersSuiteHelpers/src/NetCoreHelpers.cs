@@ -131,16 +131,16 @@ namespace Lantedor.Installers.SuiteHelpers
             try
             {
                 using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                using RegistryKey netCoreKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-                if (netCoreKey == null)
+                using RegistryKey uninstallKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+                if (uninstallKey == null)
                 {
                     suiteExtension.LogInfo(@"CheckWindowsDesktopRuntimeRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' not found!");
                     return;
                 }
                 suiteExtension.LogInfo(@"CheckWindowsDesktopRuntimeRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' found.");
-                foreach (string subKeyName in netCoreKey.GetSubKeyNames())
+                foreach (string subKeyName in uninstallKey.GetSubKeyNames())
                 {
-                    using RegistryKey subKey = netCoreKey.OpenSubKey(subKeyName);
+                    using RegistryKey subKey = uninstallKey.OpenSubKey(subKeyName);
                     if (subKey != null)
                     {
                         var displayName = (string)subKey.GetValue("DisplayName");
@@ -259,16 +259,16 @@ namespace Lantedor.Installers.SuiteHelpers
             try
             {
                 using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                using var netCoreKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-                if (netCoreKey == null)
+                using var uninstallKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+                if (uninstallKey == null)
                 {
                     suiteExtension.LogInfo($@"CheckNetCoreWinServerHostingRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' not found!");
                     return;
                 }
                 suiteExtension.LogInfo($@"CheckNetCoreWinServerHostingRegistry: Registry key 'SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall' found.");
-                foreach (string subKeyName in netCoreKey.GetSubKeyNames())
+                foreach (string subKeyName in uninstallKey.GetSubKeyNames())
                 {
-                    using RegistryKey subKey = netCoreKey.OpenSubKey(subKeyName);
+                    using RegistryKey subKey = uninstallKey.OpenSubKey(subKeyName);
                     if (subKey != null)
                     {
                         var displayName = (string)subKey.GetValue("DisplayName");
