@@ -151,10 +151,10 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
                 {
                     logDir = Path.GetTempPath();
                 }
-                string clientLog = Path.Combine(logDir, filename);
+                string detailsFilePath = Path.Combine(logDir, filename);
                 // Opened in append mode; each failed or reboot-pending feature adds one line to
                 // the same file.
-                writer = new StreamWriter(clientLog, true);
+                writer = new StreamWriter(detailsFilePath, true);
                 writer.WriteLine(message);
             }
             catch (Exception)
@@ -689,9 +689,8 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
 
         public static UInt32 InstallMsmq(ISuiteExtension suiteExtension)
         {
-            // Version 6.1 is tested, whatever the variable name says; every other version takes
-            // the /All branch instead.
-            bool is8Or81 = (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1);
+            // Every version other than 6.1 takes the /All branch instead.
+            bool isVersion61 = (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1);
 
 
             try
@@ -712,7 +711,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
                 // If the MSMQ parent is not installed locally, we 
                 // can stop ourselves to the default list or else
                 // the specific modules will fail the call.
-                if (is8Or81)
+                if (isVersion61)
                 {
                     if (isClientOs)
                     {
@@ -744,7 +743,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
                 {
                     // On 6.1 the parent MSMQ-Server is named along with the feature because /All
                     // is not used there; it can appear more than once in the command line.
-                    if (is8Or81)
+                    if (isVersion61)
                     {
                         cmdLine += " /FeatureName:MSMQ-Server";
                     }
@@ -775,7 +774,7 @@ namespace Lantedor.Installers.WindowsFeatureInstaller
                 {
                     // On 6.1 without /All, every parent IIS feature that MSMQ-HTTP depends on has
                     // to be named.
-                    if (is8Or81)
+                    if (isVersion61)
                     {
                         cmdLine += " /FeatureName:MSMQ-Server";
                         cmdLine += " /FeatureName:IIS-StaticContent";
