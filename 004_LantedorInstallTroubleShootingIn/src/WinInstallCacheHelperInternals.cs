@@ -63,7 +63,7 @@ namespace Lantedor.InstallTroubleShooting.InstallerCacheHelper
         {
             // Stays null until the first missing product is found, so no allocation happens when
             // nothing is detected.
-            List<MissingMsiDetails> detecteds = null;
+            List<MissingMsiDetails> detectedMissingMsis = null;
 
             information = string.Empty;
             var relatedProducts = ProductInstallation.GetRelatedProducts(upgradeCode); // Gets a list of products using the upgrade code
@@ -85,13 +85,13 @@ namespace Lantedor.InstallTroubleShooting.InstallerCacheHelper
                     // source, so it is not counted as missing.
                     continue;
                 }
-                if (detecteds == null)
+                if (detectedMissingMsis == null)
                 {
-                    detecteds = new List<MissingMsiDetails>();
+                    detectedMissingMsis = new List<MissingMsiDetails>();
                 }
-                detecteds.Add(detected);
+                detectedMissingMsis.Add(detected);
             }
-            return detecteds;
+            return detectedMissingMsis;
         }
 
         private static MissingMsiDetails ProcessProductInstallation(ProductInstallation product, out string information)
