@@ -36,7 +36,7 @@ namespace Lantedor.InstallTroubleShooting.SuiteActions
         public UInt32 TreatParcels(Object pDispatch)
         {
             ISuiteExtension suiteExtension = null;
-            Boolean aabExecute = false;
+            Boolean msiFilesMissing = false;
             string treatParcelMessage = null;
             try
             {
@@ -81,7 +81,7 @@ namespace Lantedor.InstallTroubleShooting.SuiteActions
                             // an empty list still makes setup return 1603.
                             if (returnedList != null)
                             {
-                                aabExecute = true;
+                                msiFilesMissing = true;
                                 foreach (MissingMsiDetails msi in returnedList)
                                 {
                                     // The three localized fragments are resolved again for every
@@ -99,7 +99,7 @@ namespace Lantedor.InstallTroubleShooting.SuiteActions
 
                 }
 
-                if (aabExecute)
+                if (msiFilesMissing)
                 {
                     suiteExtension.LogInfo("Some msi files are missing:");
                     suiteExtension.LogInfo(arrayBuilder.ToString());
