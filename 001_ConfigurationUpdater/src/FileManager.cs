@@ -142,8 +142,8 @@ namespace ConfigurationUpdater
         private void InternalInitialize(IConfigurationFilesUpdateInfo updateInfo)
         {
             // Only the path parts of the tuples are kept; the version parts are ignored here.
-            Source = updateInfo.Source.target;
-            Target = updateInfo.Target.target;
+            Source = updateInfo.Source.path;
+            Target = updateInfo.Target.path;
             InstallationType = updateInfo.InstallationType;
         }
     }

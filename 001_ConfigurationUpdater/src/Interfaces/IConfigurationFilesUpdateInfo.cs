@@ -9,8 +9,8 @@ namespace ConfigurationUpdater.Interfaces
     /// </summary>
     public interface IConfigurationFilesUpdateInfo
     {
-        (string target, Version version) Source { get; }
-        (string target, Version version) Target { get; }
+        (string path, Version version) Source { get; }
+        (string path, Version version) Target { get; }
         InstallationType InstallationType { get; }
         /// <summary>
         /// Checks the paths and versions before use.

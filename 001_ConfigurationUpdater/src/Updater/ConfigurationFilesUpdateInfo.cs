@@ -12,14 +12,14 @@ namespace ConfigurationUpdater.Updater
         private ISeverityLogger Logger => m_logger ?? (m_logger = LogManager.Instance.GetClassLogger(typeof(ConfigurationFilesUpdateInfo)));
 
         /// <summary>
-        /// Item 'target' holds a directory path, and item 'version' may be null until it is
+        /// Item 'path' holds a directory path, and item 'version' may be null until it is
         /// updated.
         /// </summary>
-        public (string target, Version version) Source { get; private set; }
-        public (string target, Version version) Target { get; private set; }
+        public (string path, Version version) Source { get; private set; }
+        public (string path, Version version) Target { get; private set; }
         public InstallationType InstallationType { get; }
 
-        public ConfigurationFilesUpdateInfo((string target, Version version) source, (string target, Version version) target, InstallationType installationType)
+        public ConfigurationFilesUpdateInfo((string path, Version version) source, (string path, Version version) target, InstallationType installationType)
         {
             Source = source;
             Target = target;
@@ -34,12 +34,12 @@ namespace ConfigurationUpdater.Updater
         {
             string exceptionPrefix = "Invalid update info data: ";
 
-            if (string.IsNullOrEmpty(Source.target) || !Directory.Exists(Source.target) || Source.version == null)
+            if (string.IsNullOrEmpty(Source.path) || !Directory.Exists(Source.path) || Source.version == null)
             {
                 throw new InvalidDataException(exceptionPrefix + "Source");
             }
 
-            if (string.IsNullOrEmpty(Target.target) || !Directory.Exists(Target.target))
+            if (string.IsNullOrEmpty(Target.path) || !Directory.Exists(Target.path))
             {
                 throw new InvalidDataException(exceptionPrefix + "Target");
             }
@@ -48,12 +48,12 @@ namespace ConfigurationUpdater.Updater
         public void UpdateSourceVersion(Version version)
         {
             Logger?.Information?.Trace($"Source version updated from {Source.version} to {version}");
-            Source = (Source.target, version);
+            Source = (Source.path, version);
         }
         public void UpdateTargetVersion(Version version)
         {
             Logger?.Information?.Trace($"Target version updated from {Target.version?.ToString() ?? "Undefined version"} to {version}");
-            Target = (Target.target, version);
+            Target = (Target.path, version);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace ConfigurationUpdater.Updater
             LogManager.Instance.Initialize(logger);
             // The generator gets the target path, so saved documents go to the new installation,
             // not to the source that was read.
-            ConfigurationFileReader configurationFilesReader = new ConfigurationFileReader(new ConfigurationFilesContainer(new Writers.ConfigurationFileGenerator(updateInfo.Target.target)));
+            ConfigurationFileReader configurationFilesReader = new ConfigurationFileReader(new ConfigurationFilesContainer(new Writers.ConfigurationFileGenerator(updateInfo.Target.path)));
             InternalInitialize(configurationFilesReader, updateInfo, logger);
         }
 
@@ -47,7 +47,7 @@ namespace ConfigurationUpdater.Updater
             m_logger = LogManager.Instance.GetClassLogger(typeof(ConfigurationFilesUpdater));
             m_updateInfo = updateInfo;
             m_configurationFilesReader = reader;
-            ConfigurationFilesVersions.Initialize(m_updateInfo.Source.target, m_updateInfo.Target.target);
+            ConfigurationFilesVersions.Initialize(m_updateInfo.Source.path, m_updateInfo.Target.path);
             var targetVersion = ConfigurationFilesVersions.Instance?.GetVersion(m_updateInfo.InstallationType);
             if (m_updateInfo.Source.version.Major == targetVersion?.Major && m_updateInfo.Source.version.Minor == targetVersion?.Minor)
             {
@@ -89,7 +89,7 @@ namespace ConfigurationUpdater.Updater
                 // Configuration files are read from the source installation's ConfigurationFiles
                 // subfolder. An empty folder is created when it is missing, so the defaults alone
                 // are used.
-                var sourceConfigurationFilePath = Path.Combine(m_updateInfo.Source.target, "ConfigurationFiles");
+                var sourceConfigurationFilePath = Path.Combine(m_updateInfo.Source.path, "ConfigurationFiles");
                 if (!Directory.Exists(sourceConfigurationFilePath))
                 {
                     m_logger?.Information?.Trace($"{sourceConfigurationFilePath} not found, will be created.");
@@ -164,7 +164,7 @@ namespace ConfigurationUpdater.Updater
             string extensionServerPersistentServiceFileName = "ExtensionServer.PersistentServices.gconfig";
             if (container.Contains(extensionServerPersistentServiceFileName))
             {
-                var persistentServicesFilePath = Path.Combine(m_updateInfo.Target.target, "ConfigurationFiles", 
+                var persistentServicesFilePath = Path.Combine(m_updateInfo.Target.path, "ConfigurationFiles", 
                     $"LantedorServer.PersistentServices.gconfig");
                 m_logger?.Debug?.Trace($"Saving {extensionServerPersistentServiceFileName} to {persistentServicesFilePath}");
                 // This writes outside the container's own save, after Save has already run.

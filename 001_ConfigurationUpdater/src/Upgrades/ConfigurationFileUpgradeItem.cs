@@ -108,8 +108,8 @@ namespace ConfigurationUpdater.Upgrades
         /// </summary>
         protected bool CanExecute()
         {
-            return TargetVersion.CompareTo(Context.UpdateInfo.Source.Item2) > 0 &&
-                   TargetVersion.CompareTo(Context.UpdateInfo.Target.Item2) <= 0;
+            return TargetVersion.CompareTo(Context.UpdateInfo.Source.version) > 0 &&
+                   TargetVersion.CompareTo(Context.UpdateInfo.Target.version) <= 0;
         }
 
         /// <summary>

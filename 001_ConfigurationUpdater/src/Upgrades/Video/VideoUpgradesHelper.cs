@@ -26,7 +26,7 @@ namespace ConfigurationUpdater.Upgrades.Video
         {
             // The .exe.config is read from the upgrade target folder itself, not from the
             // ConfigurationFiles subfolder.
-            string targetFolder = context.UpdateInfo.Target.Item1;
+            string targetFolder = context.UpdateInfo.Target.path;
 
             Logger?.Information?.Trace($"RestoreRuntimeSettingsToVideoAppConfigFile for {filename}");
 
