@@ -30,7 +30,7 @@ namespace ConfigurationUpdater.Upgrades.Video
 
             Logger?.Information?.Trace($"RestoreRuntimeSettingsToVideoAppConfigFile for {filename}");
 
-            string ConfigurationFilesFullName = Path.Combine(targetFolder, filename);
+            string exeConfigFullName = Path.Combine(targetFolder, filename);
             bool gcServerWasEnabled;
             bool gcConcurrentWasEnabled;
 
@@ -88,15 +88,15 @@ namespace ConfigurationUpdater.Upgrades.Video
 
             // Try to directly open this .exe.config file
             // If the file doesn't exist, fall back to LantedorServerHost.exe.config next to it
-            string targetAppConfigFilename = ConfigurationFilesFullName;
+            string targetAppConfigFilename = exeConfigFullName;
             XDocument targetAppConfigDocument;
             XElement targetAppConfigRuntimeElement;
             try
             {
-                if (!File.Exists(ConfigurationFilesFullName))
+                if (!File.Exists(exeConfigFullName))
                 {
                     // Scenario LantedorServer.exe.compatible.config/exe.update.config (> 5.3.1.2)
-                    targetAppConfigFilename = Path.GetFullPath(Path.Combine(ConfigurationFilesFullName, @"..", "LantedorServerHost.exe.config"));
+                    targetAppConfigFilename = Path.GetFullPath(Path.Combine(exeConfigFullName, @"..", "LantedorServerHost.exe.config"));
                 }
                 // When the fallback is used, the host config is loaded but the result is saved
                 // under the original file name. This creates that file.
@@ -110,20 +110,20 @@ namespace ConfigurationUpdater.Upgrades.Video
             }
             catch (Exception ex)
             {
-                if (ConfigurationFilesFullName != targetAppConfigFilename)
+                if (exeConfigFullName != targetAppConfigFilename)
                 {
-                    Logger?.Error?.Trace($"Could not open or assign the runtime section of file '{targetAppConfigFilename}' to update '{ConfigurationFilesFullName}': {ex.Message}");
+                    Logger?.Error?.Trace($"Could not open or assign the runtime section of file '{targetAppConfigFilename}' to update '{exeConfigFullName}': {ex.Message}");
                 }
                 else
                 {
-                    Logger?.Error?.Trace($"Could not open or assign the runtime section of file '{ConfigurationFilesFullName}': {ex.Message}");
+                    Logger?.Error?.Trace($"Could not open or assign the runtime section of file '{exeConfigFullName}': {ex.Message}");
                 }
                 return;
             }
 
             if (gcServerWasEnabled)
             {
-                Logger?.Information?.Trace($"GcServer was enabled in old config file '{appConfigFilename}'. Copying it into '{ConfigurationFilesFullName}'");
+                Logger?.Information?.Trace($"GcServer was enabled in old config file '{appConfigFilename}'. Copying it into '{exeConfigFullName}'");
                 // Existing elements are removed first so that the file ends up with exactly one
                 // element of each kind.
                 targetAppConfigRuntimeElement.Elements("gcServer").Remove();
@@ -134,7 +134,7 @@ namespace ConfigurationUpdater.Upgrades.Video
 
             if (gcConcurrentWasEnabled)
             {
-                Logger?.Information?.Trace($"GcConcurrent was enabled in old config file '{appConfigFilename}'. Copying it into '{ConfigurationFilesFullName}'");
+                Logger?.Information?.Trace($"GcConcurrent was enabled in old config file '{appConfigFilename}'. Copying it into '{exeConfigFullName}'");
                 targetAppConfigRuntimeElement.Elements("gcConcurrent").Remove();
                 var gcConccurentElement = new XElement("gcConcurrent");
                 gcConccurentElement.SetAttributeValue("enabled", true);
@@ -144,11 +144,11 @@ namespace ConfigurationUpdater.Upgrades.Video
             try
             {
                 // Save changes
-                targetAppConfigDocument.Save(ConfigurationFilesFullName);
+                targetAppConfigDocument.Save(exeConfigFullName);
             }
             catch (Exception ex)
             {
-                Logger?.Error?.Trace($"Could not write file '{ConfigurationFilesFullName}', please manually apply gcServer mode: {ex.Message}");
+                Logger?.Error?.Trace($"Could not write file '{exeConfigFullName}', please manually apply gcServer mode: {ex.Message}");
             }
         }
 
@@ -159,14 +159,14 @@ namespace ConfigurationUpdater.Upgrades.Video
         {
             // Reads from the installation folder, while the gconfig is written into its
             // ConfigurationFiles subfolder.
-            var ConfigurationFilesFullName = Path.Combine(installationFolder, filename);
+            var exeConfigFullName = Path.Combine(installationFolder, filename);
             bool gcServerWasEnabled = false;
             bool gcConcurrentWasEnabled = false;
             try
             {
-                if (File.Exists(ConfigurationFilesFullName))
+                if (File.Exists(exeConfigFullName))
                 {
-                    var document = XDocument.Load(ConfigurationFilesFullName);
+                    var document = XDocument.Load(exeConfigFullName);
                     var runtimeEl = document.Root?.Element("runtime");
                     bool.TryParse(runtimeEl?.Element("gcServer")?.Attribute("enabled")?.Value, out gcServerWasEnabled);
                     bool.TryParse(runtimeEl?.Element("gcConcurrent")?.Attribute("enabled")?.Value, out gcConcurrentWasEnabled);
@@ -174,10 +174,10 @@ namespace ConfigurationUpdater.Upgrades.Video
             }
             catch (Exception ex)
             {
-                LoggerErrorTrace($"Could not load old config file '{ConfigurationFilesFullName}': {ex.Message}");
+                LoggerErrorTrace($"Could not load old config file '{exeConfigFullName}': {ex.Message}");
             }
 
-            LoggerDebugTrace($"GcServer ({gcServerWasEnabled}) and GcConcurrent ({gcConcurrentWasEnabled}) from the old config file '{ConfigurationFilesFullName}'");
+            LoggerDebugTrace($"GcServer ({gcServerWasEnabled}) and GcConcurrent ({gcConcurrentWasEnabled}) from the old config file '{exeConfigFullName}'");
 
             string destinationFilename, oldAppConfigElement;
             switch (filename.ToLowerInvariant())
