@@ -63,9 +63,9 @@ namespace ConfigurationUpdater.Upgrades.Strategies
                 context.Container.ExcludeAllDocumentExcept(documents.ToList(), false);
 
                 // Add configs from embedded resource if missing
-                foreach (var configName in ConfigsToKeep.Where(c => c.Item2))
+                foreach (var configToKeep in ConfigsToKeep.Where(c => c.Item2))
                 {
-                    DefaultConfigsToTakeIfNotFound.Add(configName.Item1);
+                    DefaultConfigsToTakeIfNotFound.Add(configToKeep.Item1);
                 }
             }
 
@@ -111,9 +111,9 @@ namespace ConfigurationUpdater.Upgrades.Strategies
             {
                 // Run UpgradeActions only on configurations we want to keep
                 Logger?.Information?.Trace(string.Format(msgStart, string.Join(",", ConfigsToKeep) ?? ""));
-                foreach ((string key, bool value) documents in ConfigsToKeep)
+                foreach ((string key, bool value) configToKeep in ConfigsToKeep)
                 {
-                    upgradeActions.TryGetValue(documents.key, out Action action);
+                    upgradeActions.TryGetValue(configToKeep.key, out Action action);
                     action?.Invoke();
                 }
             }
