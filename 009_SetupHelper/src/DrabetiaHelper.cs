@@ -58,14 +58,14 @@ namespace SetupHelper
         private static async Task<IEnumerable<UpdateNotification>> GetUpdateNotificationsAsync()
         {
             var updateNotificationUri = "api/v1/Notifications";
-            var positiveResponse = await HttpClient.GetAsync(updateNotificationUri);
+            var response = await HttpClient.GetAsync(updateNotificationUri);
 
-            if (!positiveResponse.IsSuccessStatusCode)
+            if (!response.IsSuccessStatusCode)
             {
                 return Enumerable.Empty<UpdateNotification>();
             }
 
-            var responseString = await positiveResponse.Content.ReadAsStringAsync();
+            var responseString = await response.Content.ReadAsStringAsync();
             var updateNotifications = JsonConvert.DeserializeObject<UpdateNotification[]>(responseString);
 
             return updateNotifications.Where(x => x.Type == NotificationType.Update).ToList();
