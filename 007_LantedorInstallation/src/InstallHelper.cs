@@ -341,7 +341,7 @@ namespace Lantedor.Installation
 
                 Log(string.Format("CreateDataCollectorSet: Start, installationType = ({0})", installationType));
 
-                if (installationType.Equals(DatabaseServerAttributeName, StringComparison.OrdinalIgnoreCase) ||
+                if (installationType.Equals("Server", StringComparison.OrdinalIgnoreCase) ||
                     installationType.Equals("DirectoryServer", StringComparison.OrdinalIgnoreCase))
                 {
                     // DirectoryServer contains the feature Server like Data Collector Set
@@ -441,7 +441,7 @@ namespace Lantedor.Installation
 
                 Log(string.Format("DeleteDataCollectorSet: Start, installationType = ({0})", installationType));
 
-                if (installationType.Equals(DatabaseServerAttributeName, StringComparison.OrdinalIgnoreCase) ||
+                if (installationType.Equals("Server", StringComparison.OrdinalIgnoreCase) ||
                         installationType.Equals("DirectoryServer", StringComparison.OrdinalIgnoreCase))
                 // DirectoryServer contains the feature Server like Data Collector Set
                 {
@@ -551,16 +551,16 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening StartupInformation node.");
-                XElement startupInfoNode = GetElement(lantedorServerConfigDoc, "StartupInformation");
+                XElement startupInfoNode = GetElement(generalSettingsConfigDoc, "StartupInformation");
 
                 Log("Setting UpgradeDatabase Attribute to " + enable);
                 startupInfoNode.SetAttributeValue("UpgradeDatabase", enable);
 
                 Log("Saving configuration file changes");
-                lantedorServerConfigDoc.Save(generalSettingsConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 success = true;
             }
@@ -701,10 +701,10 @@ namespace Lantedor.Installation
                 Log("SetAllowOnlyTrustedConnections Start >>>");
 
                 var configDir = ConfigurationFolderHelper.CurrentConfigurationFolder;
-                var lantedorServerConfigFilePath = Path.Combine(configDir, GeneralSettingsGConfigFileName);
+                var generalSettingsConfigFilePath = Path.Combine(configDir, GeneralSettingsGConfigFileName);
 
-                Log("Using config file: " + lantedorServerConfigFilePath);
-                if (!File.Exists(lantedorServerConfigFilePath))
+                Log("Using config file: " + generalSettingsConfigFilePath);
+                if (!File.Exists(generalSettingsConfigFilePath))
                 {
                     Log("GeneralSettings.gconfig file not found");
                     return false;
@@ -713,37 +713,37 @@ namespace Lantedor.Installation
                 // Choosing trusted-only connections means certificates must be trusted beforehand.
                 // Otherwise the first certificate seen is trusted. The certificate cache is
                 // upgraded to match after the file is saved.
-                string policy = allowOnlyTrustedConnections ? "TrustedOnly" : "TrustFirstUse";
+                string policy = allowOnlyTrustedConnections ? Constants.TrustedOnlyPolicy : Constants.TrustFirstUsePolicy;
                 Log("Setting policy to " + policy);
-                var lantedorServerConfigDoc = new XmlDocument();
-                lantedorServerConfigDoc.Load(lantedorServerConfigFilePath);
-                var node = lantedorServerConfigDoc.SelectSingleNode(TlsChannelXPath);
+                var generalSettingsConfigDoc = new XmlDocument();
+                generalSettingsConfigDoc.Load(generalSettingsConfigFilePath);
+                var node = generalSettingsConfigDoc.SelectSingleNode(TlsChannelXPath);
 
                 XmlAttribute policyAttr;
                 if (node == null)
                 {
-                    var configurationNode = lantedorServerConfigDoc.SelectSingleNode("configuration");
+                    var configurationNode = generalSettingsConfigDoc.SelectSingleNode("configuration");
                     if (configurationNode == null)
                     {
                         Log("configuration node file not found");
                         return false;
                     }
 
-                    node = lantedorServerConfigDoc.CreateNode(XmlNodeType.Element, "tlsChannel", "");
+                    node = generalSettingsConfigDoc.CreateNode(XmlNodeType.Element, "tlsChannel", "");
                     configurationNode.AppendChild(node);
 
-                    policyAttr = lantedorServerConfigDoc.CreateAttribute("policy");
+                    policyAttr = generalSettingsConfigDoc.CreateAttribute("policy");
                     node.Attributes.Append(policyAttr);
                 }
                 else
                 {
                     // A tlsChannel without a policy attribute gets one.
-                    policyAttr = node.Attributes["policy"] ?? node.Attributes.Append(lantedorServerConfigDoc.CreateAttribute("policy"));
+                    policyAttr = node.Attributes["policy"] ?? node.Attributes.Append(generalSettingsConfigDoc.CreateAttribute("policy"));
                 }
                 policyAttr.Value = policy;
 
                 Log("Saving document");
-                lantedorServerConfigDoc.Save(lantedorServerConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 CertificateCache.Upgrade(policy, type, Log);
 
@@ -833,7 +833,7 @@ namespace Lantedor.Installation
 
             // Any type that is not a directory server is treated as Server when looking up the
             // previous installation.
-            var installationTypeReal = (InstallationType)(installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server);
+            var installationTypeReal = installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server;
 
             // Ensure directory service is installed on the machine, if not configure the directory server in client mode (simple service)
             var previousinstallationPath = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
@@ -977,8 +977,8 @@ namespace Lantedor.Installation
                                         = new ConfigurationInstallationInfo(installPath
                                                                                 , ConvertInstallationType(installationType)
                                                                                 , settingOptions);
-                        Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger consoleLogger = new Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger(Log);
-                        installer = new SynergisConfigurationInstaller(configurationInstallationInfo, consoleLogger);
+                        ConfigurationFilesUpgradesLogger logger = new ConfigurationFilesUpgradesLogger(Log);
+                        installer = new SynergisConfigurationInstaller(configurationInstallationInfo, logger);
                     }
                 }
                 catch (Exception ex)
@@ -1264,7 +1264,7 @@ namespace Lantedor.Installation
 
         public bool IsAllowOnlyTrustedConnections()
         {
-            return "TrustedOnly".Equals(GetLastInstalledValue<string>(InstallationType.Server, GeneralSettingsGConfigFileName, "configuration/tlsChannel/@policy", "TrustFirstUse"), StringComparison.OrdinalIgnoreCase);
+            return Constants.TrustedOnlyPolicy.Equals(GetLastInstalledValue<string>(InstallationType.Server, GeneralSettingsGConfigFileName, "configuration/tlsChannel/@policy", Constants.TrustFirstUsePolicy), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -1286,19 +1286,19 @@ namespace Lantedor.Installation
         {
             var lastConfigVersion = ConfigurationFolderHelper.GetLastInstalledVersion(installationType);
             var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(lastConfigVersion);
-            var lantedorServerConfigFilePath = Path.Combine(oldConfigFolderPath, gconfigFile);
+            var configFilePath = Path.Combine(oldConfigFolderPath, gconfigFile);
 
             Log($"GetLastInstalledValue: LastVer: {lastConfigVersion} LastPath: [{oldConfigFolderPath}] GConfig: [{gconfigFile}] XPath: [{xpath}]");
-            if (!File.Exists(lantedorServerConfigFilePath))
+            if (!File.Exists(configFilePath))
             {
-                Log("File does not exist: " + lantedorServerConfigFilePath);
-                throw new FileNotFoundException("File does not exist: " + lantedorServerConfigFilePath);
+                Log("File does not exist: " + configFilePath);
+                throw new FileNotFoundException("File does not exist: " + configFilePath);
             }
 
-            var lantedorServerConfigDoc = new XmlDocument();
-            lantedorServerConfigDoc.Load(lantedorServerConfigFilePath);
+            var configDoc = new XmlDocument();
+            configDoc.Load(configFilePath);
 
-            var node = lantedorServerConfigDoc.SelectSingleNode(xpath);
+            var node = configDoc.SelectSingleNode(xpath);
             if (node != null)
             {
                 try
@@ -1314,7 +1314,7 @@ namespace Lantedor.Installation
             }
 
             Log(
-                $"Failed to get the existing http port. Node {xpath} does not exist in file {lantedorServerConfigFilePath} or it is invalid. Using default value {defaultValue}");
+                $"Failed to get the existing http port. Node {xpath} does not exist in file {configFilePath} or it is invalid. Using default value {defaultValue}");
             return defaultValue;
         }
 
@@ -1469,16 +1469,16 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening StartupInformation node.");
-                XElement startupInfoNode = GetElement(lantedorServerConfigDoc, "StartupInformation");
+                XElement startupInfoNode = GetElement(generalSettingsConfigDoc, "StartupInformation");
 
                 Log("Setting BackupDatabase Attribute to " + enable);
                 startupInfoNode.SetAttributeValue("BackupDatabase", enable);
 
                 Log("Saving configuration file changes");
-                lantedorServerConfigDoc.Save(generalSettingsConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 success = true;
             }
@@ -1545,15 +1545,15 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening videoUnitConnection node.");
-                XElement videoUnitConnectionNode = GetElement(lantedorServerConfigDoc, element);
+                XElement elementNode = GetElement(generalSettingsConfigDoc, element);
 
-                videoUnitConnectionNode.SetAttributeValue(attribute, value);
+                elementNode.SetAttributeValue(attribute, value);
 
                 Log("Saving configuration file changes");
-                lantedorServerConfigDoc.Save(generalSettingsConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 success = true;
             }
@@ -1606,7 +1606,7 @@ namespace Lantedor.Installation
                 throw new ArgumentException("installationType should have been defined");
             }
 
-            var installationTypeReal = (InstallationType)(installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server);
+            var installationTypeReal = installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server;
 
             var previousinstallationPath = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
             var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousinstallationPath);
@@ -1623,13 +1623,13 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening videoUnitConnection node.");
                 // GetElement creates the element when it is missing, so this null check never
                 // applies. A missing videoUnitConnection element yields false through the
                 // attribute check.
-                XElement videoUnitConnectionNode = GetElement(lantedorServerConfigDoc, "videoUnitConnection");
+                XElement videoUnitConnectionNode = GetElement(generalSettingsConfigDoc, "videoUnitConnection");
                 if (videoUnitConnectionNode == null)
                     return false;
 
@@ -2029,7 +2029,7 @@ namespace Lantedor.Installation
             try
             {
                 const string attr_installed = "installed";
-                const string attt_enabled = "enabled";
+                const string attr_enabled = "enabled";
                 var folder = ConfigurationFolderHelper.CurrentConfigurationFolder;
                 var cloudGconfigFile = Path.Combine(folder, "CloudArchiverPlugin.gconfig");
                 if (File.Exists(cloudGconfigFile))
@@ -2041,7 +2041,7 @@ namespace Lantedor.Installation
                     {
                         XmlAttribute atInstalled = xdoc.CreateAttribute(attr_installed);
                         atInstalled.Value = "false";
-                        XmlAttribute atEnabled = xdoc.CreateAttribute(attt_enabled);
+                        XmlAttribute atEnabled = xdoc.CreateAttribute(attr_enabled);
                         atEnabled.Value = "false";
                         xNode.Attributes.Append(atInstalled);
                         xNode.Attributes.Append(atEnabled);
@@ -2132,8 +2132,8 @@ namespace Lantedor.Installation
 
             Log("Updating " + directoryGConfigFilePath + " with database instance name : " + databaseName);
             // Remove check when Table.SetDBName is fixed to avoid Null values.
-            string databaseName2 = string.IsNullOrEmpty(databaseName) ? "Directory" : databaseName;
-            UpdateAttribute(directoryGConfigFilePath, DatabaseXPath, DatabaseInstanceAttributeName, databaseName2);
+            string databaseNameOrDefault = string.IsNullOrEmpty(databaseName) ? "Directory" : databaseName;
+            UpdateAttribute(directoryGConfigFilePath, DatabaseXPath, DatabaseInstanceAttributeName, databaseNameOrDefault);
 
             if (username == null || password == null)
             {
@@ -2402,9 +2402,9 @@ namespace Lantedor.Installation
                     Directory.Delete(commonCachefolder, true);
                     Log("CleanSynergisCacheFolder: Common cache folder deleted successfully.");
                 }
-                catch (Exception e2)
+                catch (Exception ex)
                 {
-                    Log("CleanSynergisCacheFolder: Failed to delete common cache folder. Error: " + e2);
+                    Log("CleanSynergisCacheFolder: Failed to delete common cache folder. Error: " + ex);
                 }
             }
 
@@ -2717,8 +2717,8 @@ namespace Lantedor.Installation
                 SetNodeAttribute(networkBinding2, "MacAddress", cc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : PersistentApplication node", accessGconfigFile));
-                XElement routerMacAndSidApplications = GetElement(srvAccessDoc, "PersistentApplication");
-                SetNodeAttribute(routerMacAndSidApplications, "ApplicationGuid", cc.AppGuid);
+                XElement persistentApplication = GetElement(srvAccessDoc, "PersistentApplication");
+                SetNodeAttribute(persistentApplication, "ApplicationGuid", cc.AppGuid);
 
                 Log(string.Format("   - {0} : ServerEndPoint node", accessGconfigFile));
                 XElement dataSource = GetElement(srvAccessDoc, "ServerEndPoint");
@@ -3219,7 +3219,7 @@ namespace Lantedor.Installation
         /// </summary>
         private static void UpgradeConfigurationFiles(InstallationType installationType)
         {
-            Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger logger = new Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger(Log);
+            ConfigurationFilesUpgradesLogger logger = new ConfigurationFilesUpgradesLogger(Log);
             try
             {
                 Version previousVersion;
