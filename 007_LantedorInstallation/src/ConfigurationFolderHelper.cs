@@ -172,7 +172,7 @@ namespace Lantedor.Installation
 
                     // Max over an empty list returns null, so the Version constructor below throws
                     // and the 3.0 fallback applies.
-                    Version lastInstalledVersion = installedVersions.Select(installedVersion => installedVersion).Max();
+                    Version lastInstalledVersion = installedVersions.Max();
                     try
                     {
                         version = new Version(lastInstalledVersion.Major, lastInstalledVersion.Minor);

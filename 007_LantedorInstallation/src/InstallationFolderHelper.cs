@@ -111,9 +111,9 @@ namespace Lantedor.Installation
 
                 newRuntime.Elements("gcConcurrent").Remove();
 
-                var newGcServer = new XElement("gcConcurrent");
-                newGcServer.SetAttributeValue("enabled", true);
-                newRuntime.Add(newGcServer);
+                var newGcConcurrent = new XElement("gcConcurrent");
+                newGcConcurrent.SetAttributeValue("enabled", true);
+                newRuntime.Add(newGcConcurrent);
             }
 
             try

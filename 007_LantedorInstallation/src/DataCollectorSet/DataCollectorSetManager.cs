@@ -116,7 +116,7 @@ namespace Lantedor.Installation.DataCollectorSet
         /// </summary>
         public static void Delete(InstallationType installationType, string installationPath)
         {
-            var dcsToCreate = new List<string>();
+            var dcsToDelete = new List<string>();
             var dcsName = string.Empty;
             var dcsXml = string.Empty;
             var basePerfLogsPath = Path.Combine(installationPath, "PerfLogs");
@@ -126,45 +126,45 @@ namespace Lantedor.Installation.DataCollectorSet
                 dcsName = "Lantedor - Server - Platform";
                 dcsXml = string.Format(DataCollectorSets.LantedorPlatform, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
 
                 dcsName = "Lantedor - Server - Video";
                 dcsXml = string.Format(DataCollectorSets.LantedorVideo, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
 
                 dcsName = "Lantedor - Server - Access Control";
                 dcsXml = string.Format(DataCollectorSets.LantedorAccessControl, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
 
                 dcsName = "Lantedor - Server - Access Control Roles";
                 dcsXml = string.Format(DataCollectorSets.LantedorAccessControlRoles, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
 
                 dcsName = "Lantedor - Server";
                 dcsXml = string.Format(DataCollectorSets.LantedorServer, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
             }
             else if (installationType == InstallationType.Client)
             {
                 dcsName = "Lantedor - Client";
                 dcsXml = string.Format(DataCollectorSets.LantedorClientApplications, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
             }
             else if (installationType == InstallationType.Common)
             {
                 dcsName = "Lantedor - General";
                 dcsXml = string.Format(DataCollectorSets.General, dcsName, Path.Combine(basePerfLogsPath, dcsName));
                 SecurityCenterDataCollectorSets[dcsName] = dcsXml;
-                dcsToCreate.Add(dcsName);
+                dcsToDelete.Add(dcsName);
             }
 
             // Each set is deleted on its own, so a failure on one set does not stop the rest.
-            dcsToCreate.ForEach(p => Delete(p, basePerfLogsPath));
+            dcsToDelete.ForEach(p => Delete(p, basePerfLogsPath));
         }
 
         public static class PLA_HRESULT
@@ -198,7 +198,7 @@ namespace Lantedor.Installation.DataCollectorSet
                 {
                     // A missing set is expected on a first install, so it is not logged. Every
                     // other query failure is logged too, and also skips the stop step below.
-                    if(exception.HResult != (int)PLA_HRESULT.PLA_E_DCS_NOT_FOUND)
+                    if(exception.HResult != PLA_HRESULT.PLA_E_DCS_NOT_FOUND)
                     {
                         Trace.TraceError($"DataCollectorSetManager.Create: **ERROR** Could not query DataCollectorSet {name}.");
                         Trace.TraceError($"DataCollectorSetManager.Create: Details: {exception}.");
@@ -215,7 +215,7 @@ namespace Lantedor.Installation.DataCollectorSet
                 {
                     // A running set is stopped before its XML is replaced. A failed stop is only
                     // logged, and the commit is still tried.
-                    if(dataCollectorSet.Status != (PlaDataCollectorSetStatus)PlaDataCollectorSetStatus.eDataCollectorSetStopped)
+                    if(dataCollectorSet.Status != PlaDataCollectorSetStatus.eDataCollectorSetStopped)
                         dataCollectorSet.Stop(true);
                 }
                 catch(COMException exception)
@@ -308,7 +308,7 @@ namespace Lantedor.Installation.DataCollectorSet
             {
                 var dataCollectorSet = new DataCollectorSetClass();
                 dataCollectorSet.Query(name, null);
-                if(dataCollectorSet.Status != (PlaDataCollectorSetStatus)PlaDataCollectorSetStatus.eDataCollectorSetStopped)
+                if(dataCollectorSet.Status != PlaDataCollectorSetStatus.eDataCollectorSetStopped)
                     dataCollectorSet.Stop(true);
                 dataCollectorSet.Delete();
             }

@@ -250,10 +250,10 @@ namespace Lantedor.Installation.RegistrySettings
                 using RegistryKey targetKey = rootKey.CreateSubKey(strTarget);
                 // CreateSubKey gives a writable key, creating it if needed; the handle is
                 // disposed with the source key's.
-                object      oOldValueNew  = targetKey.GetValue(strTargetName);
+                object      oTargetValue  = targetKey.GetValue(strTargetName);
                 
                 // override only if set and (not present or overwrite is true)
-                if ((oOldValueNew == null) | ((oOldValueNew != null) & bOverwrite))
+                if ((oTargetValue == null) | ((oTargetValue != null) & bOverwrite))
                 {
                     // write it
                     targetKey.SetValue(strTargetName, oOldValue);
