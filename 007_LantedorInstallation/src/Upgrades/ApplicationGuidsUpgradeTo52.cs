@@ -92,13 +92,13 @@ namespace Lantedor.Installation.Upgrades
             }
 
             // Per-user local data of the account running the installer, not of every user.
-            string commonLocalApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            commonLocalApplicationData = Path.Combine(commonLocalApplicationData, IsolatedStorage);
+            string localApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            localApplicationData = Path.Combine(localApplicationData, IsolatedStorage);
 
             List<string> localApplicationDataSettingsFile = new List<string>();
 
             // The same missing-folder rule applies here as for the common folder.
-            directories = Directory.Exists(commonLocalApplicationData) ? Directory.GetDirectories(commonLocalApplicationData, "*", SearchOption.AllDirectories) : new string[0];
+            directories = Directory.Exists(localApplicationData) ? Directory.GetDirectories(localApplicationData, "*", SearchOption.AllDirectories) : new string[0];
             foreach (string directory in directories)
             {
                 List<string> filesRead = GetFiles(directory);
@@ -118,7 +118,7 @@ namespace Lantedor.Installation.Upgrades
 
             // Every file lands flat in one folder, so files of the same name from different stores
             // keep only one.
-            string corAppDataPath = MachineApplicationData;
+            string machineAppDataPath = MachineApplicationData;
 
             // One path per file name, the most recently created one.
             List<string> latestSettingFiles = GetLatestConfigFiles(settingFile);
@@ -128,7 +128,7 @@ namespace Lantedor.Installation.Upgrades
                 try
                 {
                     string fileName = Path.GetFileName(filePath);
-                    string newConfigFileName = Path.Combine(corAppDataPath, fileName);
+                    string newConfigFileName = Path.Combine(machineAppDataPath, fileName);
 
                     // Copy only if we haven't done it yet.
                     if (!File.Exists(newConfigFileName))

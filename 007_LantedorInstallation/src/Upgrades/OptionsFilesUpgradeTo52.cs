@@ -935,8 +935,8 @@ namespace Lantedor.Installation.Upgrades
                             // An existing file in the new data folder is never replaced by the
                             // copy. Data the new version already has takes precedence over older
                             // copies.
-                            bool notInEx = !File.Exists(targetFilePath);
-                            if (notInEx)
+                            bool targetWasMissing = !File.Exists(targetFilePath);
+                            if (targetWasMissing)
                             {
                                 // The overwrite flag comes from UserConfigToOverride, keyed by the
                                 // bare file name. It is only consulted on the path where the
@@ -944,10 +944,9 @@ namespace Lantedor.Installation.Upgrades
                                 File.Copy(filePath, targetFilePath, UserConfigToOverride.Contains(fileName));
                             }
 
-                            string target = targetFilePath;
                             try
                             {
-                                if (notInEx && new FileInfo(target).Name.ToLower() == "EventsOptionsExtension.xml".ToLower())
+                                if (targetWasMissing && new FileInfo(targetFilePath).Name.ToLower() == "EventsOptionsExtension.xml".ToLower())
                                 {
                                     Log("Fixing EventsOptionsExtension.xml file");
                                     StringBuilder sb = new StringBuilder();
@@ -1000,7 +999,6 @@ namespace Lantedor.Installation.Upgrades
                                             // failure, and the rest of this file is not rewritten.
                                             int type = int.Parse(eventType);
 
-                                            var oldType = type;
                                             int newSubType;
                                             int newType;
 

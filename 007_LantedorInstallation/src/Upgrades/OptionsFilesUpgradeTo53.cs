@@ -182,7 +182,7 @@ namespace Lantedor.Installation.Upgrades
 				// Folder id 40 gives the profile folder; its parent is the folder holding all user
 				// profiles.
 				SHGetFolderPath(IntPtr.Zero, 40, IntPtr.Zero, 0, path); // CSIDL_PROFILE, SHGFP_TYPE_CURRENT
-				string pathOfTheOtherVersion = "";
+				string defaultVaultFolder = "";
 				string pathOfLocal = path.ToString();
 				string users = Path.GetDirectoryName(pathOfLocal);
 
@@ -201,7 +201,7 @@ namespace Lantedor.Installation.Upgrades
 						{
 							// When the flag is false, this keeps the value from an earlier user,
 							// or stays empty for the first one.
-							pathOfTheOtherVersion = Path.Combine(pathUser, @"Lantedor Inc.\Security Desk\5.2.0.0\Snapshots");
+							defaultVaultFolder = Path.Combine(pathUser, @"Lantedor Inc.\Security Desk\5.2.0.0\Snapshots");
 						}
 
 						// Fetch files
@@ -216,10 +216,10 @@ namespace Lantedor.Installation.Upgrades
 							{
 								try
 								{
-									IList<string> files1 = GetFiles(userLocalSecurityCenter52, fileName);
-									if (files1 != null && files1.Count > 0)
+									IList<string> foundFiles = GetFiles(userLocalSecurityCenter52, fileName);
+									if (foundFiles != null && foundFiles.Count > 0)
 									{
-										foreach (string file in files1)
+										foreach (string file in foundFiles)
 										{
 											if (new FileInfo(file).Name.ToLower() == "SnapshotOptionsExtension.xml".ToLower())
 											{
@@ -253,7 +253,7 @@ namespace Lantedor.Installation.Upgrades
 									StringBuilder sb = new StringBuilder();
 									sb.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 									sb.AppendLine($"<SnapshotOptionsExtension xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
-									sb.AppendLine($"  <SnapshotFolder>{pathOfTheOtherVersion}</SnapshotFolder>");
+									sb.AppendLine($"  <SnapshotFolder>{defaultVaultFolder}</SnapshotFolder>");
 									sb.AppendLine($"</SnapshotOptionsExtension>");
 									File.WriteAllText(Path.Combine(userLocalSecurityCenter52, "SnapshotOptionsExtension.xml"), sb.ToString());
 									files.Add(Path.Combine(userLocalSecurityCenter52, "SnapshotOptionsExtension.xml"));
@@ -288,13 +288,13 @@ namespace Lantedor.Installation.Upgrades
 											{
 												// Replace changes every occurrence of that
 												// substring, not only the one found.
-												vaultFileXml = vaultFileXml.Replace(vaultFileXml.Substring(userSnapshotStart, "<SnapshotFolder />".Length), "<SnapshotFolder>" + pathOfTheOtherVersion + "</SnapshotFolder>");
+												vaultFileXml = vaultFileXml.Replace(vaultFileXml.Substring(userSnapshotStart, "<SnapshotFolder />".Length), "<SnapshotFolder>" + defaultVaultFolder + "</SnapshotFolder>");
 											}
 											else
 											{
 												int adminSnapshotStart = vaultFileXml.IndexOf("<SnapshotFolder>", StringComparison.InvariantCultureIgnoreCase) + "<SnapshotFolder>".Length;
 												int adminSnapshotEnd = vaultFileXml.IndexOf("</SnapshotFolder>", StringComparison.InvariantCultureIgnoreCase);
-												vaultFileXml = vaultFileXml.Remove(adminSnapshotStart, adminSnapshotEnd - adminSnapshotStart).Insert(adminSnapshotStart, pathOfTheOtherVersion);
+												vaultFileXml = vaultFileXml.Remove(adminSnapshotStart, adminSnapshotEnd - adminSnapshotStart).Insert(adminSnapshotStart, defaultVaultFolder);
 											}
 										}
 										catch (Exception exc)
@@ -309,8 +309,7 @@ namespace Lantedor.Installation.Upgrades
 									vaultFileXml = vaultFileXml.Replace("SnapshotFormat", "VaultSnapshotFormat");
 									File.WriteAllText(userVaultFilePath, vaultFileXml);
 
-									var newFile = new KeyValuePair<string, string>(filePath, userVaultFilePath);
-									prevNewFileSnapshot = newFile;
+									prevNewFileSnapshot = new KeyValuePair<string, string>(filePath, userVaultFilePath);
 
 									// Only the first snapshot file is converted, even when several
 									// subfolders each hold one.
@@ -387,10 +386,10 @@ namespace Lantedor.Installation.Upgrades
 				string pathMachine52 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lantedor Security Center 5.2");
 				foreach (string fileName in FilesSource)
 				{
-					IList<string> files1 = GetFiles(pathMachine52, fileName);
-					if (files1 != null)
+					IList<string> foundFiles = GetFiles(pathMachine52, fileName);
+					if (foundFiles != null)
 					{
-						files.AddRange(files1);
+						files.AddRange(foundFiles);
 					}
 				}
 
@@ -400,10 +399,10 @@ namespace Lantedor.Installation.Upgrades
 					IList<string> directories = ConfigurationFolderHelper.GetInstalledVersionsPath(InstallationType.Client);
 					if (directories.Count > 0)
 					{
-						foreach (string path2 in directories)
+						foreach (string installedVersionPath in directories)
 						{
-							Log("Version found: " + path2);
-							string possiblePatternPath = Path.Combine(path2, "Patterns.xml");
+							Log("Version found: " + installedVersionPath);
+							string possiblePatternPath = Path.Combine(installedVersionPath, "Patterns.xml");
 							if (File.Exists(possiblePatternPath))
 							{
 								Log("Old patterns file located at " + possiblePatternPath);
@@ -475,10 +474,10 @@ namespace Lantedor.Installation.Upgrades
 				string pathMachine52 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lantedor Security Center 5.2");
 				foreach (string fileName in FilesSourceFromMachineToLocal)
 				{
-					IList<string> files1 = GetFiles(pathMachine52, fileName);
-					if (files1 != null)
+					IList<string> foundFiles = GetFiles(pathMachine52, fileName);
+					if (foundFiles != null)
 					{
-						files.AddRange(files1);
+						files.AddRange(foundFiles);
 					}
 				}
 
