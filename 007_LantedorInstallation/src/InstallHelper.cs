@@ -2595,19 +2595,19 @@ namespace Lantedor.Installation
                 DataStoreConfig dsc = new DataStoreConfig();
                 RegistryAttributeParser.LoadObjectFromRegistry(dsc);
 
-                var accessDoc = XDocument.Load(directoryGconfigFile);
+                var directoryDoc = XDocument.Load(directoryGconfigFile);
                 // The folder annotation lets SetNodeAttribute find split-out configSource files
                 // next to this document.
-                accessDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
+                directoryDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Channel node", directoryGconfigFile));
-                XElement channel = GetElement(accessDoc, "Channel");
+                XElement channel = GetElement(directoryDoc, "Channel");
                 SetNodeAttribute(channel, "EnableEncryption", dsc.SecureComm);
                 // RenewDelay is in minutes, so a value of 30 gives a TimeSpan of 00:30:00.
                 SetNodeAttribute(channel, "RenewKeyInterval", new TimeSpan(0, 0, dsc.RenewDelay, 0));
 
                 Log(string.Format("   - {0} : Database node", directoryGconfigFile));
-                XElement database = GetElement(accessDoc, "Database");
+                XElement database = GetElement(directoryDoc, "Database");
                 SetNodeAttribute(database, "BackupFolder", dsc.BackupFolder);
                 SetNodeAttribute(database, "BackupRecurrence", ConvertBackupFrequencyToBackupRecurrence(dsc.BackupFrequencies));
                 SetNodeAttribute(database, "BackupTime", dsc.BackupTime);
@@ -2618,15 +2618,15 @@ namespace Lantedor.Installation
                 SetNodeAttribute(database, "DatabaseUsageNotification", dsc.DatabaseUsageNotification);
 
                 Log(string.Format("   - {0} : NetworkBinding node", directoryGconfigFile));
-                XElement networkBinding = GetElement(accessDoc, "NetworkBinding");
+                XElement networkBinding = GetElement(directoryDoc, "NetworkBinding");
                 SetNodeAttribute(networkBinding, "MacAddress", dsc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : PersistentApplicatino node", directoryGconfigFile));
-                XElement app = GetElement(accessDoc, "PersistentApplication");
+                XElement app = GetElement(directoryDoc, "PersistentApplication");
                 SetNodeAttribute(app, "ApplicationGuid", dsc.AppGuid);
 
                 Log(string.Format("   - {0} : AccessDatastore node", directoryGconfigFile));
-                XElement dataStore = GetElement(accessDoc, "AccessDatastore");
+                XElement dataStore = GetElement(directoryDoc, "AccessDatastore");
                 SetNodeAttribute(dataStore, "EnableAudiTrailLogging", !dsc.DisableAuditTrail);
                 SetNodeAttribute(dataStore, "ListeningPort", (UInt16)dsc.IncomingPort);
                 SetNodeAttribute(dataStore, "UpdateThreadTimeout", new TimeSpan(0, 0, 0, 0, dsc.m_iUpdateThreadTimeout));
@@ -2667,32 +2667,32 @@ namespace Lantedor.Installation
                 }
 
                 Log(string.Format("   - {0} : Telnet node", directoryGconfigFile));
-                XElement telnet = GetElement(accessDoc, "Telnet");
+                XElement telnet = GetElement(directoryDoc, "Telnet");
                 SetNodeAttribute(telnet, "EnableConsole", dsc.EnableConsole);
                 SetNodeAttribute(telnet, "Password", dsc.Password);
                 SetNodeAttribute(telnet, "Port", (UInt16)dsc.TelnetPort);
 
-                accessDoc.Save(directoryGconfigFile);
+                directoryDoc.Save(directoryGconfigFile);
 
                 Log("UpgradeRegistryToConfigurationFiles: SystemConfig");
                 SystemConfig sc = new SystemConfig();
                 RegistryAttributeParser.LoadObjectFromRegistry(sc);
 
                 Log(string.Format("   - {0} : MailServer node", directoryGconfigFile));
-                XElement mailServer = GetElement(accessDoc, "MailServer");
+                XElement mailServer = GetElement(directoryDoc, "MailServer");
                 SetNodeAttribute(mailServer, "From", sc.m_strAddressFrom);
                 SetNodeAttribute(mailServer, "Port", (UInt16)sc.m_nSMTPServerPort);
-                SetNodeAttribute(mailServer, DatabaseServerAttributeName, sc.m_strSMTPServerIPAddress);
+                SetNodeAttribute(mailServer, "Server", sc.m_strSMTPServerIPAddress);
 
                 // Each save makes the file on disk match the document after every section, so the
                 // sections written before a later registry read throws are kept.
-                accessDoc.Save(directoryGconfigFile);
+                directoryDoc.Save(directoryGconfigFile);
 
                 Log("UpgradeRegistryToConfigurationFiles: ReportingConfig");
                 ReportingConfig rc = new ReportingConfig();
                 RegistryAttributeParser.LoadObjectFromRegistry(rc);
 
-                accessDoc.Save(directoryGconfigFile);
+                directoryDoc.Save(directoryGconfigFile);
 
                 Log("UpgradeRegistryToConfigurationFiles: ControllerConfig");
                 ControllerConfig cc = new ControllerConfig();
@@ -2702,27 +2702,27 @@ namespace Lantedor.Installation
                 srvAccessDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Database node", accessGconfigFile));
-                XElement database2 = GetElement(srvAccessDoc, "Database");
-                SetNodeAttribute(database2, "BackupFolder", cc.BackupFolder);
-                SetNodeAttribute(database2, "BackupRecurrence", ConvertBackupFrequencyToBackupRecurrence(cc.BackupFrequencies));
-                SetNodeAttribute(database2, "BackupTime", cc.BackupTime);
-                SetNodeAttribute(database2, "EnableBackup", cc.BackupEnabled);
-                SetNodeAttribute(database2, DatabaseInstanceAttributeName, cc.Database);
-                SetNodeAttribute(database2, "MaximumArchivedFiles", cc.BackupKeep);
-                SetNodeAttribute(database2, "RemainingDiskSpaceNotification", cc.AvailableDiskSpaceNotification);
-                SetNodeAttribute(database2, "DatabaseUsageNotification", cc.DatabaseUsageNotification);
+                XElement srvAccessDatabase = GetElement(srvAccessDoc, "Database");
+                SetNodeAttribute(srvAccessDatabase, "BackupFolder", cc.BackupFolder);
+                SetNodeAttribute(srvAccessDatabase, "BackupRecurrence", ConvertBackupFrequencyToBackupRecurrence(cc.BackupFrequencies));
+                SetNodeAttribute(srvAccessDatabase, "BackupTime", cc.BackupTime);
+                SetNodeAttribute(srvAccessDatabase, "EnableBackup", cc.BackupEnabled);
+                SetNodeAttribute(srvAccessDatabase, DatabaseInstanceAttributeName, cc.Database);
+                SetNodeAttribute(srvAccessDatabase, "MaximumArchivedFiles", cc.BackupKeep);
+                SetNodeAttribute(srvAccessDatabase, "RemainingDiskSpaceNotification", cc.AvailableDiskSpaceNotification);
+                SetNodeAttribute(srvAccessDatabase, "DatabaseUsageNotification", cc.DatabaseUsageNotification);
 
                 Log(string.Format("   - {0} : NetworkBinding node", accessGconfigFile));
-                XElement networkBinding2 = GetElement(srvAccessDoc, "NetworkBinding");
-                SetNodeAttribute(networkBinding2, "MacAddress", cc.m_strMACAddress);
+                XElement srvAccessNetworkBinding = GetElement(srvAccessDoc, "NetworkBinding");
+                SetNodeAttribute(srvAccessNetworkBinding, "MacAddress", cc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : PersistentApplication node", accessGconfigFile));
                 XElement persistentApplication = GetElement(srvAccessDoc, "PersistentApplication");
                 SetNodeAttribute(persistentApplication, "ApplicationGuid", cc.AppGuid);
 
                 Log(string.Format("   - {0} : ServerEndPoint node", accessGconfigFile));
-                XElement dataSource = GetElement(srvAccessDoc, "ServerEndPoint");
-                SetNodeAttribute(dataSource, "Name", cc.DataStore);
+                XElement serverEndPoint = GetElement(srvAccessDoc, "ServerEndPoint");
+                SetNodeAttribute(serverEndPoint, "Name", cc.DataStore);
 
                 Log(string.Format("   - {0} : AccessManager node", accessGconfigFile));
                 XElement accessManager = GetElement(srvAccessDoc, "AccessManager");
@@ -2758,10 +2758,10 @@ namespace Lantedor.Installation
                 }
 
                 Log(string.Format("   - {0} : Telnet node", accessGconfigFile));
-                XElement telnet2 = GetElement(srvAccessDoc, "Telnet");
-                SetNodeAttribute(telnet2, "EnableConsole", cc.EnableConsole);
-                SetNodeAttribute(telnet2, "Password", cc.Password);
-                SetNodeAttribute(telnet2, "Port", (UInt16)cc.TelnetPort);
+                XElement srvAccessTelnet = GetElement(srvAccessDoc, "Telnet");
+                SetNodeAttribute(srvAccessTelnet, "EnableConsole", cc.EnableConsole);
+                SetNodeAttribute(srvAccessTelnet, "Password", cc.Password);
+                SetNodeAttribute(srvAccessTelnet, "Port", (UInt16)cc.TelnetPort);
 
                 srvAccessDoc.Save(accessGconfigFile);
 
@@ -2796,8 +2796,8 @@ namespace Lantedor.Installation
                 SetNodeAttribute(wdEP, "Port", (UInt16)wdc.WDPort);
 
                 Log(string.Format("   - {0} : NetworkBinding node", watchdogGconfigFile));
-                XElement networkBinding3 = GetElement(wdDoc, "NetworkBinding");
-                SetNodeAttribute(networkBinding3, "MacAddress", wdc.m_strMACAddress);
+                XElement wdNetworkBinding = GetElement(wdDoc, "NetworkBinding");
+                SetNodeAttribute(wdNetworkBinding, "MacAddress", wdc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : Watchdog node", watchdogGconfigFile));
                 XElement watchdog = GetElement(wdDoc, "Watchdog");
@@ -2807,16 +2807,16 @@ namespace Lantedor.Installation
                 SetNodeAttribute(watchdog, "TryToConnect", !wdc.m_fClientDisable);
 
                 Log(string.Format("   - {0} : Telnet node", watchdogGconfigFile));
-                XElement telnet3 = GetElement(wdDoc, "Telnet");
-                SetNodeAttribute(telnet3, "EnableConsole", wdc.EnableConsole);
-                SetNodeAttribute(telnet3, "Password", wdc.Password);
-                SetNodeAttribute(telnet3, "Port", (UInt16)wdc.TelnetPort);
+                XElement wdTelnet = GetElement(wdDoc, "Telnet");
+                SetNodeAttribute(wdTelnet, "EnableConsole", wdc.EnableConsole);
+                SetNodeAttribute(wdTelnet, "Password", wdc.Password);
+                SetNodeAttribute(wdTelnet, "Port", (UInt16)wdc.TelnetPort);
 
                 wdDoc.Save(watchdogGconfigFile);
 
                 // The annotations hold the old-version folder only so SetNodeAttribute can resolve
                 // configSource files. They are removed once every document has been saved.
-                accessDoc.RemoveAnnotations<string>();
+                directoryDoc.RemoveAnnotations<string>();
                 srvAccessDoc.RemoveAnnotations<string>();
                 wdDoc.RemoveAnnotations<string>();
             }
@@ -3026,13 +3026,13 @@ namespace Lantedor.Installation
                 throw new ArgumentNullException("name");
             }
 
-            XAttribute xa = element.Attribute("configSource");
-            if (xa != null)
+            XAttribute configSourceAttribute = element.Attribute("configSource");
+            if (configSourceAttribute != null)
             {
                 //file is "splitted", so attempt to modify it in its file
                 try
                 {
-                    string configSource = xa.Value;
+                    string configSource = configSourceAttribute.Value;
                     // These bare exceptions only route control to the fallback below. The catch
                     // swallows them, and the attribute is then written inline.
                     if (element.Document == null)
