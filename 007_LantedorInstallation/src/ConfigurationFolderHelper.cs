@@ -238,9 +238,9 @@ namespace Lantedor.Installation
         {
             // Throws if no location is found, because an empty folder makes the path just the file
             // name, relative to the working directory.
-            string bestSoFar = Path.Combine(GetOldConfigurationFileLocations(version), configurationFileName);
-            Log("Opening the configuration " + bestSoFar);
-            return File.Open(bestSoFar, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            string configurationFilePath = Path.Combine(GetOldConfigurationFileLocations(version), configurationFileName);
+            Log("Opening the configuration " + configurationFilePath);
+            return File.Open(configurationFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         }
 
         internal static Stream OpenConfigurationFile(string configurationFileName) => OpenConfigurationFile(Constants.InstallationVersion, configurationFileName);

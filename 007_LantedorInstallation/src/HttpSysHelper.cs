@@ -32,11 +32,11 @@ namespace Lantedor.Installation
                     Key = prefixData.Data,
                     Type = HttpServiceConfigQueryType.Exact
                 };
-                int retValueQuery, outputValueQuery;
+                int retValueQuery, requiredBufferSize;
                 // The first query passes no buffer, so an existing entry reports
                 // ERROR_INSUFFICIENT_BUFFER with the size needed, while a missing one reports
                 // ERROR_FILE_NOT_FOUND.
-                retValueQuery = HttpQueryServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref query, Marshal.SizeOf(query), IntPtr.Zero, 0, out outputValueQuery, IntPtr.Zero);
+                retValueQuery = HttpQueryServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref query, Marshal.SizeOf(query), IntPtr.Zero, 0, out requiredBufferSize, IntPtr.Zero);
                 switch (retValueQuery)
                 {
                     case 2: // 2: ERROR_FILE_NOT_FOUND
@@ -44,16 +44,16 @@ namespace Lantedor.Installation
                     case 122: // 122: ERROR_INSUFFICIENT_BUFFER
                         if (!replaceIfExists) return ConfigStatus.AlreadyThere;
                         // lets Query and compare the SDDL
-                        queryInfoPtr = Marshal.AllocHGlobal(outputValueQuery);
-                        int qOut;
-                        retValueQuery = HttpQueryServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref query, Marshal.SizeOf(query), queryInfoPtr, outputValueQuery, out qOut, IntPtr.Zero);
+                        queryInfoPtr = Marshal.AllocHGlobal(requiredBufferSize);
+                        int bytesReturned;
+                        retValueQuery = HttpQueryServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref query, Marshal.SizeOf(query), queryInfoPtr, requiredBufferSize, out bytesReturned, IntPtr.Zero);
                         if (retValueQuery == 0)
                         {
                             HTTP_SERVICE_CONFIG_URLACL_SET queryInfo = (HTTP_SERVICE_CONFIG_URLACL_SET)Marshal.PtrToStructure(queryInfoPtr, typeof(HTTP_SERVICE_CONFIG_URLACL_SET));
-                            string sidfromquery = Marshal.PtrToStringUni(queryInfo.Param);
+                            string sddlFromQuery = Marshal.PtrToStringUni(queryInfo.Param);
                             // Param of the returned structure holds the SDDL string, which is
                             // compared exactly against the one this class sets.
-                            if (UrlAclSidEveryone == sidfromquery) return ConfigStatus.AlreadyThere;
+                            if (UrlAclSidEveryone == sddlFromQuery) return ConfigStatus.AlreadyThere;
                             // Another SDDL: the entry goes first, as the set call fails on an
                             // existing one.
                             HttpDeleteServiceConfiguration(IntPtr.Zero, HttpServiceConfigId.UrlAclInfo, ref queryInfo, Marshal.SizeOf(queryInfo), IntPtr.Zero);

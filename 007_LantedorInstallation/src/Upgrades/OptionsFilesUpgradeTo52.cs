@@ -1068,22 +1068,22 @@ namespace Lantedor.Installation.Upgrades
                     // touched once. A path that vanished between enumeration and this call can
                     // throw, and the caller's catch ends the whole pass for that user or for the
                     // machine.
-                    FileItem finalItem = new FileItem(file);
-                    FileItem localItem;
+                    FileItem newItem = new FileItem(file);
+                    FileItem existingItem;
                     // Only keep the latest file
-                    if (dict.TryGetValue(fileName, out localItem))
+                    if (dict.TryGetValue(fileName, out existingItem))
                     {
                         // Greater-or-equal means that on equal creation times the file enumerated
                         // later wins. Machine files come from every subdirectory in turn, so among
                         // ties the last one reached is kept.
-                        if (finalItem.Time >= localItem.Time)
+                        if (newItem.Time >= existingItem.Time)
                         {
-                            dict[fileName] = finalItem;
+                            dict[fileName] = newItem;
                         }
                     }
                     else
                     {
-                        dict.Add(fileName, finalItem);
+                        dict.Add(fileName, newItem);
                     }
                 }
             }
@@ -1112,16 +1112,16 @@ namespace Lantedor.Installation.Upgrades
                 // checked. On failure the buffer stays empty, GetDirectoryName then yields null,
                 // and the per-user pass does nothing.
                 SHGetFolderPath(IntPtr.Zero, 0x0028, IntPtr.Zero, 0, userPathBuilder);
-                string curpath = userPathBuilder.ToString();
+                string profilePath = userPathBuilder.ToString();
                 // The parent of the returned folder is enumerated, and every subfolder is treated
                 // as a user profile.
-                string companyPath = Path.GetDirectoryName(curpath);
-                if (companyPath != null)
+                string profilesPath = Path.GetDirectoryName(profilePath);
+                if (profilesPath != null)
                 {
-                    string[] usersFolders = Directory.GetDirectories(companyPath);
+                    string[] usersFolders = Directory.GetDirectories(profilesPath);
                     foreach (var userFolder in usersFolders)
                     {
-                        string basePath = localAppDataPath.Replace($@"{curpath}\", "");
+                        string basePath = localAppDataPath.Replace($@"{profilePath}\", "");
                         string finalUserPath = Path.Combine(userFolder, basePath);
                         string oldPath = Path.Combine(finalUserPath, IsolatedStorage);
 
