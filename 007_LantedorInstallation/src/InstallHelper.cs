@@ -785,9 +785,7 @@ namespace Lantedor.Installation
             // only on the first call.
             try
             {
-                var setup = PersistedCache.Current.IsSetup;
-
-                if (setup)
+                if (PersistedCache.Current.IsSetup)
                 {
                     Log("Setup called twice! Ignoring the second one.");
                     return;
@@ -836,8 +834,8 @@ namespace Lantedor.Installation
             var installationTypeReal = installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server;
 
             // Ensure directory service is installed on the machine, if not configure the directory server in client mode (simple service)
-            var previousinstallationPath = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
-            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousinstallationPath);
+            var previousVersion = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
+            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousVersion);
             var persistentGConfigFilename = Path.Combine(oldConfigFolderPath, PersistentServicesGConfigFilename);
 
             bool directoryServicePresent = IsDirectoryServicePresent(persistentGConfigFilename);
@@ -1608,8 +1606,8 @@ namespace Lantedor.Installation
 
             var installationTypeReal = installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server;
 
-            var previousinstallationPath = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
-            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousinstallationPath);
+            var previousVersion = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
+            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousVersion);
 
             try
             {
