@@ -194,18 +194,15 @@ namespace Lantedor.Installation.DataCollectorSet
             catch(COMException exception)
             {
                 // Query data collector set throws exception when it does not exist, we can ignore the exception in this scenario
-                unchecked
+                // A missing set is expected on a first install, so it is not logged. Every
+                // other query failure is logged too, and also skips the stop step below.
+                if(exception.HResult != PLA_HRESULT.PLA_E_DCS_NOT_FOUND)
                 {
-                    // A missing set is expected on a first install, so it is not logged. Every
-                    // other query failure is logged too, and also skips the stop step below.
-                    if(exception.HResult != PLA_HRESULT.PLA_E_DCS_NOT_FOUND)
-                    {
-                        Trace.TraceError($"DataCollectorSetManager.Create: **ERROR** Could not query DataCollectorSet {name}.");
-                        Trace.TraceError($"DataCollectorSetManager.Create: Details: {exception}.");
-                    }
-
-                    querySuccessful = false;
+                    Trace.TraceError($"DataCollectorSetManager.Create: **ERROR** Could not query DataCollectorSet {name}.");
+                    Trace.TraceError($"DataCollectorSetManager.Create: Details: {exception}.");
                 }
+
+                querySuccessful = false;
             }
 
             if(querySuccessful)
