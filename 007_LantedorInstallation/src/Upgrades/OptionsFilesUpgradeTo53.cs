@@ -183,8 +183,8 @@ namespace Lantedor.Installation.Upgrades
 				// profiles.
 				SHGetFolderPath(IntPtr.Zero, 40, IntPtr.Zero, 0, path); // CSIDL_PROFILE, SHGFP_TYPE_CURRENT
 				string defaultVaultFolder = "";
-				string pathOfLocal = path.ToString();
-				string users = Path.GetDirectoryName(pathOfLocal);
+				string profilePath = path.ToString();
+				string users = Path.GetDirectoryName(profilePath);
 
 				// Foreach user
 				if (users != null)
@@ -192,7 +192,7 @@ namespace Lantedor.Installation.Upgrades
 					foreach (string userDir in Directory.GetDirectories(users))
 					{
 						// Path to the Local Folder
-						string userEnd = userLocalApplicationDataPath.Replace(pathOfLocal + "\\", "");
+						string userEnd = userLocalApplicationDataPath.Replace(profilePath + "\\", "");
 						string pathUser = Path.Combine(userDir, userEnd);
 						string userLocalSecurityCenter52 = Path.Combine(pathUser, "Lantedor Security Center 5.2");
 
@@ -488,8 +488,8 @@ namespace Lantedor.Installation.Upgrades
 
 				StringBuilder path = new StringBuilder(260);
 				SHGetFolderPath(IntPtr.Zero, 40, IntPtr.Zero, 0, path); // CSIDL_PROFILE, SHGFP_TYPE_CURRENT
-				string pathOfLocal = path.ToString();
-				string users = Path.GetDirectoryName(pathOfLocal);
+				string profilePath = path.ToString();
+				string users = Path.GetDirectoryName(profilePath);
 
 				// Foreach user
 				if (users != null)
@@ -497,7 +497,7 @@ namespace Lantedor.Installation.Upgrades
 					foreach (string userDir in Directory.GetDirectories(users))
 					{
 						// Path to the Local Folder
-						string userEnd = userLocalApplicationDataPath.Replace(pathOfLocal + "\\", "");
+						string userEnd = userLocalApplicationDataPath.Replace(profilePath + "\\", "");
 						string pathUser = Path.Combine(userDir, userEnd);
 
 						// Performing copy
