@@ -388,12 +388,12 @@ namespace Lantedor.Installation
 
             /* try to install log in msilog */
             /* append the date of the operation */
-            Action<String> txtMessage;
+            Action<String> logToFile;
 
             try
             {
                 s_installLogPath = Path.Combine(installationPath, InstallLogName);
-                txtMessage = (string s) => System.IO.File.AppendAllText(s_installLogPath, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + s + Environment.NewLine);
+                logToFile = (string s) => System.IO.File.AppendAllText(s_installLogPath, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + s + Environment.NewLine);
 
                 Log("Started CacheConfigurationFiles, path: " + installationPath);
                 string[] configurationFileNames = new string[] { "LantedorMediaRouter.exe.config", "LantedorRedirector.exe.config" };
@@ -411,7 +411,7 @@ namespace Lantedor.Installation
 
                     try
                     {
-                        VideoUpgradesHelper.BackupAppConfigValuesToGconfig(configurationFileName, installationPath, txtMessage);
+                        VideoUpgradesHelper.BackupAppConfigValuesToGconfig(configurationFileName, installationPath, logToFile);
                     }
                     catch (Exception ex)
                     {
