@@ -172,7 +172,7 @@ namespace Lantedor.Installation
 
                     // Max over an empty list returns null, so the Version constructor below throws
                     // and the 3.0 fallback applies.
-                    Version lastInstalledVersion = installedVersions.Select(installedVersion => installedVersion).Max();
+                    Version lastInstalledVersion = installedVersions.Max();
                     try
                     {
                         version = new Version(lastInstalledVersion.Major, lastInstalledVersion.Minor);
@@ -238,9 +238,9 @@ namespace Lantedor.Installation
         {
             // Throws if no location is found, because an empty folder makes the path just the file
             // name, relative to the working directory.
-            string bestSoFar = Path.Combine(GetOldConfigurationFileLocations(version), configurationFileName);
-            Log("Opening the configuration " + bestSoFar);
-            return File.Open(bestSoFar, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            string configurationFilePath = Path.Combine(GetOldConfigurationFileLocations(version), configurationFileName);
+            Log("Opening the configuration " + configurationFilePath);
+            return File.Open(configurationFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         }
 
         internal static Stream OpenConfigurationFile(string configurationFileName) => OpenConfigurationFile(Constants.InstallationVersion, configurationFileName);

@@ -341,7 +341,7 @@ namespace Lantedor.Installation
 
                 Log(string.Format("CreateDataCollectorSet: Start, installationType = ({0})", installationType));
 
-                if (installationType.Equals(DatabaseServerAttributeName, StringComparison.OrdinalIgnoreCase) ||
+                if (installationType.Equals("Server", StringComparison.OrdinalIgnoreCase) ||
                     installationType.Equals("DirectoryServer", StringComparison.OrdinalIgnoreCase))
                 {
                     // DirectoryServer contains the feature Server like Data Collector Set
@@ -388,12 +388,12 @@ namespace Lantedor.Installation
 
             /* try to install log in msilog */
             /* append the date of the operation */
-            Action<String> txtMessage;
+            Action<String> logToFile;
 
             try
             {
                 s_installLogPath = Path.Combine(installationPath, InstallLogName);
-                txtMessage = (string s) => System.IO.File.AppendAllText(s_installLogPath, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + s + Environment.NewLine);
+                logToFile = (string s) => System.IO.File.AppendAllText(s_installLogPath, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + s + Environment.NewLine);
 
                 Log("Started CacheConfigurationFiles, path: " + installationPath);
                 string[] configurationFileNames = new string[] { "LantedorMediaRouter.exe.config", "LantedorRedirector.exe.config" };
@@ -411,7 +411,7 @@ namespace Lantedor.Installation
 
                     try
                     {
-                        VideoUpgradesHelper.BackupAppConfigValuesToGconfig(configurationFileName, installationPath, txtMessage);
+                        VideoUpgradesHelper.BackupAppConfigValuesToGconfig(configurationFileName, installationPath, logToFile);
                     }
                     catch (Exception ex)
                     {
@@ -441,7 +441,7 @@ namespace Lantedor.Installation
 
                 Log(string.Format("DeleteDataCollectorSet: Start, installationType = ({0})", installationType));
 
-                if (installationType.Equals(DatabaseServerAttributeName, StringComparison.OrdinalIgnoreCase) ||
+                if (installationType.Equals("Server", StringComparison.OrdinalIgnoreCase) ||
                         installationType.Equals("DirectoryServer", StringComparison.OrdinalIgnoreCase))
                 // DirectoryServer contains the feature Server like Data Collector Set
                 {
@@ -551,16 +551,16 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening StartupInformation node.");
-                XElement startupInfoNode = GetElement(lantedorServerConfigDoc, "StartupInformation");
+                XElement startupInfoNode = GetElement(generalSettingsConfigDoc, "StartupInformation");
 
                 Log("Setting UpgradeDatabase Attribute to " + enable);
                 startupInfoNode.SetAttributeValue("UpgradeDatabase", enable);
 
                 Log("Saving configuration file changes");
-                lantedorServerConfigDoc.Save(generalSettingsConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 success = true;
             }
@@ -701,10 +701,10 @@ namespace Lantedor.Installation
                 Log("SetAllowOnlyTrustedConnections Start >>>");
 
                 var configDir = ConfigurationFolderHelper.CurrentConfigurationFolder;
-                var lantedorServerConfigFilePath = Path.Combine(configDir, GeneralSettingsGConfigFileName);
+                var generalSettingsConfigFilePath = Path.Combine(configDir, GeneralSettingsGConfigFileName);
 
-                Log("Using config file: " + lantedorServerConfigFilePath);
-                if (!File.Exists(lantedorServerConfigFilePath))
+                Log("Using config file: " + generalSettingsConfigFilePath);
+                if (!File.Exists(generalSettingsConfigFilePath))
                 {
                     Log("GeneralSettings.gconfig file not found");
                     return false;
@@ -713,37 +713,37 @@ namespace Lantedor.Installation
                 // Choosing trusted-only connections means certificates must be trusted beforehand.
                 // Otherwise the first certificate seen is trusted. The certificate cache is
                 // upgraded to match after the file is saved.
-                string policy = allowOnlyTrustedConnections ? "TrustedOnly" : "TrustFirstUse";
+                string policy = allowOnlyTrustedConnections ? Constants.TrustedOnlyPolicy : Constants.TrustFirstUsePolicy;
                 Log("Setting policy to " + policy);
-                var lantedorServerConfigDoc = new XmlDocument();
-                lantedorServerConfigDoc.Load(lantedorServerConfigFilePath);
-                var node = lantedorServerConfigDoc.SelectSingleNode(TlsChannelXPath);
+                var generalSettingsConfigDoc = new XmlDocument();
+                generalSettingsConfigDoc.Load(generalSettingsConfigFilePath);
+                var node = generalSettingsConfigDoc.SelectSingleNode(TlsChannelXPath);
 
                 XmlAttribute policyAttr;
                 if (node == null)
                 {
-                    var configurationNode = lantedorServerConfigDoc.SelectSingleNode("configuration");
+                    var configurationNode = generalSettingsConfigDoc.SelectSingleNode("configuration");
                     if (configurationNode == null)
                     {
                         Log("configuration node file not found");
                         return false;
                     }
 
-                    node = lantedorServerConfigDoc.CreateNode(XmlNodeType.Element, "tlsChannel", "");
+                    node = generalSettingsConfigDoc.CreateNode(XmlNodeType.Element, "tlsChannel", "");
                     configurationNode.AppendChild(node);
 
-                    policyAttr = lantedorServerConfigDoc.CreateAttribute("policy");
+                    policyAttr = generalSettingsConfigDoc.CreateAttribute("policy");
                     node.Attributes.Append(policyAttr);
                 }
                 else
                 {
                     // A tlsChannel without a policy attribute gets one.
-                    policyAttr = node.Attributes["policy"] ?? node.Attributes.Append(lantedorServerConfigDoc.CreateAttribute("policy"));
+                    policyAttr = node.Attributes["policy"] ?? node.Attributes.Append(generalSettingsConfigDoc.CreateAttribute("policy"));
                 }
                 policyAttr.Value = policy;
 
                 Log("Saving document");
-                lantedorServerConfigDoc.Save(lantedorServerConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 CertificateCache.Upgrade(policy, type, Log);
 
@@ -785,9 +785,7 @@ namespace Lantedor.Installation
             // only on the first call.
             try
             {
-                var setup = PersistedCache.Current.IsSetup;
-
-                if (setup)
+                if (PersistedCache.Current.IsSetup)
                 {
                     Log("Setup called twice! Ignoring the second one.");
                     return;
@@ -833,11 +831,11 @@ namespace Lantedor.Installation
 
             // Any type that is not a directory server is treated as Server when looking up the
             // previous installation.
-            var installationTypeReal = (InstallationType)(installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server);
+            var installationTypeReal = installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server;
 
             // Ensure directory service is installed on the machine, if not configure the directory server in client mode (simple service)
-            var previousinstallationPath = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
-            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousinstallationPath);
+            var previousVersion = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
+            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousVersion);
             var persistentGConfigFilename = Path.Combine(oldConfigFolderPath, PersistentServicesGConfigFilename);
 
             bool directoryServicePresent = IsDirectoryServicePresent(persistentGConfigFilename);
@@ -977,8 +975,8 @@ namespace Lantedor.Installation
                                         = new ConfigurationInstallationInfo(installPath
                                                                                 , ConvertInstallationType(installationType)
                                                                                 , settingOptions);
-                        Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger consoleLogger = new Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger(Log);
-                        installer = new SynergisConfigurationInstaller(configurationInstallationInfo, consoleLogger);
+                        ConfigurationFilesUpgradesLogger logger = new ConfigurationFilesUpgradesLogger(Log);
+                        installer = new SynergisConfigurationInstaller(configurationInstallationInfo, logger);
                     }
                 }
                 catch (Exception ex)
@@ -1264,7 +1262,7 @@ namespace Lantedor.Installation
 
         public bool IsAllowOnlyTrustedConnections()
         {
-            return "TrustedOnly".Equals(GetLastInstalledValue<string>(InstallationType.Server, GeneralSettingsGConfigFileName, "configuration/tlsChannel/@policy", "TrustFirstUse"), StringComparison.OrdinalIgnoreCase);
+            return Constants.TrustedOnlyPolicy.Equals(GetLastInstalledValue<string>(InstallationType.Server, GeneralSettingsGConfigFileName, "configuration/tlsChannel/@policy", Constants.TrustFirstUsePolicy), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -1286,19 +1284,19 @@ namespace Lantedor.Installation
         {
             var lastConfigVersion = ConfigurationFolderHelper.GetLastInstalledVersion(installationType);
             var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(lastConfigVersion);
-            var lantedorServerConfigFilePath = Path.Combine(oldConfigFolderPath, gconfigFile);
+            var configFilePath = Path.Combine(oldConfigFolderPath, gconfigFile);
 
             Log($"GetLastInstalledValue: LastVer: {lastConfigVersion} LastPath: [{oldConfigFolderPath}] GConfig: [{gconfigFile}] XPath: [{xpath}]");
-            if (!File.Exists(lantedorServerConfigFilePath))
+            if (!File.Exists(configFilePath))
             {
-                Log("File does not exist: " + lantedorServerConfigFilePath);
-                throw new FileNotFoundException("File does not exist: " + lantedorServerConfigFilePath);
+                Log("File does not exist: " + configFilePath);
+                throw new FileNotFoundException("File does not exist: " + configFilePath);
             }
 
-            var lantedorServerConfigDoc = new XmlDocument();
-            lantedorServerConfigDoc.Load(lantedorServerConfigFilePath);
+            var configDoc = new XmlDocument();
+            configDoc.Load(configFilePath);
 
-            var node = lantedorServerConfigDoc.SelectSingleNode(xpath);
+            var node = configDoc.SelectSingleNode(xpath);
             if (node != null)
             {
                 try
@@ -1314,7 +1312,7 @@ namespace Lantedor.Installation
             }
 
             Log(
-                $"Failed to get the existing http port. Node {xpath} does not exist in file {lantedorServerConfigFilePath} or it is invalid. Using default value {defaultValue}");
+                $"Failed to get the existing http port. Node {xpath} does not exist in file {configFilePath} or it is invalid. Using default value {defaultValue}");
             return defaultValue;
         }
 
@@ -1469,16 +1467,16 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening StartupInformation node.");
-                XElement startupInfoNode = GetElement(lantedorServerConfigDoc, "StartupInformation");
+                XElement startupInfoNode = GetElement(generalSettingsConfigDoc, "StartupInformation");
 
                 Log("Setting BackupDatabase Attribute to " + enable);
                 startupInfoNode.SetAttributeValue("BackupDatabase", enable);
 
                 Log("Saving configuration file changes");
-                lantedorServerConfigDoc.Save(generalSettingsConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 success = true;
             }
@@ -1545,15 +1543,15 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening videoUnitConnection node.");
-                XElement videoUnitConnectionNode = GetElement(lantedorServerConfigDoc, element);
+                XElement elementNode = GetElement(generalSettingsConfigDoc, element);
 
-                videoUnitConnectionNode.SetAttributeValue(attribute, value);
+                elementNode.SetAttributeValue(attribute, value);
 
                 Log("Saving configuration file changes");
-                lantedorServerConfigDoc.Save(generalSettingsConfigFilePath);
+                generalSettingsConfigDoc.Save(generalSettingsConfigFilePath);
 
                 success = true;
             }
@@ -1606,10 +1604,10 @@ namespace Lantedor.Installation
                 throw new ArgumentException("installationType should have been defined");
             }
 
-            var installationTypeReal = (InstallationType)(installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server);
+            var installationTypeReal = installationType.ToLowerInvariant().Contains("directoryserver") ? InstallationType.DirectoryServer : InstallationType.Server;
 
-            var previousinstallationPath = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
-            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousinstallationPath);
+            var previousVersion = ConfigurationFolderHelper.GetLastInstalledVersion(installationTypeReal, installationPath);
+            var oldConfigFolderPath = ConfigurationFolderHelper.GetOldConfigurationFileLocations(previousVersion);
 
             try
             {
@@ -1623,13 +1621,13 @@ namespace Lantedor.Installation
                 }
 
                 Log("Opening XML document: " + generalSettingsConfigFilePath);
-                XDocument lantedorServerConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
+                XDocument generalSettingsConfigDoc = XDocument.Load(generalSettingsConfigFilePath);
 
                 Log("Opening videoUnitConnection node.");
                 // GetElement creates the element when it is missing, so this null check never
                 // applies. A missing videoUnitConnection element yields false through the
                 // attribute check.
-                XElement videoUnitConnectionNode = GetElement(lantedorServerConfigDoc, "videoUnitConnection");
+                XElement videoUnitConnectionNode = GetElement(generalSettingsConfigDoc, "videoUnitConnection");
                 if (videoUnitConnectionNode == null)
                     return false;
 
@@ -2029,7 +2027,7 @@ namespace Lantedor.Installation
             try
             {
                 const string attr_installed = "installed";
-                const string attt_enabled = "enabled";
+                const string attr_enabled = "enabled";
                 var folder = ConfigurationFolderHelper.CurrentConfigurationFolder;
                 var cloudGconfigFile = Path.Combine(folder, "CloudArchiverPlugin.gconfig");
                 if (File.Exists(cloudGconfigFile))
@@ -2041,7 +2039,7 @@ namespace Lantedor.Installation
                     {
                         XmlAttribute atInstalled = xdoc.CreateAttribute(attr_installed);
                         atInstalled.Value = "false";
-                        XmlAttribute atEnabled = xdoc.CreateAttribute(attt_enabled);
+                        XmlAttribute atEnabled = xdoc.CreateAttribute(attr_enabled);
                         atEnabled.Value = "false";
                         xNode.Attributes.Append(atInstalled);
                         xNode.Attributes.Append(atEnabled);
@@ -2132,8 +2130,8 @@ namespace Lantedor.Installation
 
             Log("Updating " + directoryGConfigFilePath + " with database instance name : " + databaseName);
             // Remove check when Table.SetDBName is fixed to avoid Null values.
-            string databaseName2 = string.IsNullOrEmpty(databaseName) ? "Directory" : databaseName;
-            UpdateAttribute(directoryGConfigFilePath, DatabaseXPath, DatabaseInstanceAttributeName, databaseName2);
+            string databaseNameOrDefault = string.IsNullOrEmpty(databaseName) ? "Directory" : databaseName;
+            UpdateAttribute(directoryGConfigFilePath, DatabaseXPath, DatabaseInstanceAttributeName, databaseNameOrDefault);
 
             if (username == null || password == null)
             {
@@ -2402,9 +2400,9 @@ namespace Lantedor.Installation
                     Directory.Delete(commonCachefolder, true);
                     Log("CleanSynergisCacheFolder: Common cache folder deleted successfully.");
                 }
-                catch (Exception e2)
+                catch (Exception ex)
                 {
-                    Log("CleanSynergisCacheFolder: Failed to delete common cache folder. Error: " + e2);
+                    Log("CleanSynergisCacheFolder: Failed to delete common cache folder. Error: " + ex);
                 }
             }
 
@@ -2595,19 +2593,19 @@ namespace Lantedor.Installation
                 DataStoreConfig dsc = new DataStoreConfig();
                 RegistryAttributeParser.LoadObjectFromRegistry(dsc);
 
-                var accessDoc = XDocument.Load(directoryGconfigFile);
+                var directoryDoc = XDocument.Load(directoryGconfigFile);
                 // The folder annotation lets SetNodeAttribute find split-out configSource files
                 // next to this document.
-                accessDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
+                directoryDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Channel node", directoryGconfigFile));
-                XElement channel = GetElement(accessDoc, "Channel");
+                XElement channel = GetElement(directoryDoc, "Channel");
                 SetNodeAttribute(channel, "EnableEncryption", dsc.SecureComm);
                 // RenewDelay is in minutes, so a value of 30 gives a TimeSpan of 00:30:00.
                 SetNodeAttribute(channel, "RenewKeyInterval", new TimeSpan(0, 0, dsc.RenewDelay, 0));
 
                 Log(string.Format("   - {0} : Database node", directoryGconfigFile));
-                XElement database = GetElement(accessDoc, "Database");
+                XElement database = GetElement(directoryDoc, "Database");
                 SetNodeAttribute(database, "BackupFolder", dsc.BackupFolder);
                 SetNodeAttribute(database, "BackupRecurrence", ConvertBackupFrequencyToBackupRecurrence(dsc.BackupFrequencies));
                 SetNodeAttribute(database, "BackupTime", dsc.BackupTime);
@@ -2618,15 +2616,15 @@ namespace Lantedor.Installation
                 SetNodeAttribute(database, "DatabaseUsageNotification", dsc.DatabaseUsageNotification);
 
                 Log(string.Format("   - {0} : NetworkBinding node", directoryGconfigFile));
-                XElement networkBinding = GetElement(accessDoc, "NetworkBinding");
+                XElement networkBinding = GetElement(directoryDoc, "NetworkBinding");
                 SetNodeAttribute(networkBinding, "MacAddress", dsc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : PersistentApplicatino node", directoryGconfigFile));
-                XElement app = GetElement(accessDoc, "PersistentApplication");
+                XElement app = GetElement(directoryDoc, "PersistentApplication");
                 SetNodeAttribute(app, "ApplicationGuid", dsc.AppGuid);
 
                 Log(string.Format("   - {0} : AccessDatastore node", directoryGconfigFile));
-                XElement dataStore = GetElement(accessDoc, "AccessDatastore");
+                XElement dataStore = GetElement(directoryDoc, "AccessDatastore");
                 SetNodeAttribute(dataStore, "EnableAudiTrailLogging", !dsc.DisableAuditTrail);
                 SetNodeAttribute(dataStore, "ListeningPort", (UInt16)dsc.IncomingPort);
                 SetNodeAttribute(dataStore, "UpdateThreadTimeout", new TimeSpan(0, 0, 0, 0, dsc.m_iUpdateThreadTimeout));
@@ -2667,32 +2665,32 @@ namespace Lantedor.Installation
                 }
 
                 Log(string.Format("   - {0} : Telnet node", directoryGconfigFile));
-                XElement telnet = GetElement(accessDoc, "Telnet");
+                XElement telnet = GetElement(directoryDoc, "Telnet");
                 SetNodeAttribute(telnet, "EnableConsole", dsc.EnableConsole);
                 SetNodeAttribute(telnet, "Password", dsc.Password);
                 SetNodeAttribute(telnet, "Port", (UInt16)dsc.TelnetPort);
 
-                accessDoc.Save(directoryGconfigFile);
+                directoryDoc.Save(directoryGconfigFile);
 
                 Log("UpgradeRegistryToConfigurationFiles: SystemConfig");
                 SystemConfig sc = new SystemConfig();
                 RegistryAttributeParser.LoadObjectFromRegistry(sc);
 
                 Log(string.Format("   - {0} : MailServer node", directoryGconfigFile));
-                XElement mailServer = GetElement(accessDoc, "MailServer");
+                XElement mailServer = GetElement(directoryDoc, "MailServer");
                 SetNodeAttribute(mailServer, "From", sc.m_strAddressFrom);
                 SetNodeAttribute(mailServer, "Port", (UInt16)sc.m_nSMTPServerPort);
-                SetNodeAttribute(mailServer, DatabaseServerAttributeName, sc.m_strSMTPServerIPAddress);
+                SetNodeAttribute(mailServer, "Server", sc.m_strSMTPServerIPAddress);
 
                 // Each save makes the file on disk match the document after every section, so the
                 // sections written before a later registry read throws are kept.
-                accessDoc.Save(directoryGconfigFile);
+                directoryDoc.Save(directoryGconfigFile);
 
                 Log("UpgradeRegistryToConfigurationFiles: ReportingConfig");
                 ReportingConfig rc = new ReportingConfig();
                 RegistryAttributeParser.LoadObjectFromRegistry(rc);
 
-                accessDoc.Save(directoryGconfigFile);
+                directoryDoc.Save(directoryGconfigFile);
 
                 Log("UpgradeRegistryToConfigurationFiles: ControllerConfig");
                 ControllerConfig cc = new ControllerConfig();
@@ -2702,27 +2700,27 @@ namespace Lantedor.Installation
                 srvAccessDoc.AddAnnotation(Path.Combine(installPath, oldVersionPath));
 
                 Log(string.Format("   - {0} : Database node", accessGconfigFile));
-                XElement database2 = GetElement(srvAccessDoc, "Database");
-                SetNodeAttribute(database2, "BackupFolder", cc.BackupFolder);
-                SetNodeAttribute(database2, "BackupRecurrence", ConvertBackupFrequencyToBackupRecurrence(cc.BackupFrequencies));
-                SetNodeAttribute(database2, "BackupTime", cc.BackupTime);
-                SetNodeAttribute(database2, "EnableBackup", cc.BackupEnabled);
-                SetNodeAttribute(database2, DatabaseInstanceAttributeName, cc.Database);
-                SetNodeAttribute(database2, "MaximumArchivedFiles", cc.BackupKeep);
-                SetNodeAttribute(database2, "RemainingDiskSpaceNotification", cc.AvailableDiskSpaceNotification);
-                SetNodeAttribute(database2, "DatabaseUsageNotification", cc.DatabaseUsageNotification);
+                XElement srvAccessDatabase = GetElement(srvAccessDoc, "Database");
+                SetNodeAttribute(srvAccessDatabase, "BackupFolder", cc.BackupFolder);
+                SetNodeAttribute(srvAccessDatabase, "BackupRecurrence", ConvertBackupFrequencyToBackupRecurrence(cc.BackupFrequencies));
+                SetNodeAttribute(srvAccessDatabase, "BackupTime", cc.BackupTime);
+                SetNodeAttribute(srvAccessDatabase, "EnableBackup", cc.BackupEnabled);
+                SetNodeAttribute(srvAccessDatabase, DatabaseInstanceAttributeName, cc.Database);
+                SetNodeAttribute(srvAccessDatabase, "MaximumArchivedFiles", cc.BackupKeep);
+                SetNodeAttribute(srvAccessDatabase, "RemainingDiskSpaceNotification", cc.AvailableDiskSpaceNotification);
+                SetNodeAttribute(srvAccessDatabase, "DatabaseUsageNotification", cc.DatabaseUsageNotification);
 
                 Log(string.Format("   - {0} : NetworkBinding node", accessGconfigFile));
-                XElement networkBinding2 = GetElement(srvAccessDoc, "NetworkBinding");
-                SetNodeAttribute(networkBinding2, "MacAddress", cc.m_strMACAddress);
+                XElement srvAccessNetworkBinding = GetElement(srvAccessDoc, "NetworkBinding");
+                SetNodeAttribute(srvAccessNetworkBinding, "MacAddress", cc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : PersistentApplication node", accessGconfigFile));
-                XElement routerMacAndSidApplications = GetElement(srvAccessDoc, "PersistentApplication");
-                SetNodeAttribute(routerMacAndSidApplications, "ApplicationGuid", cc.AppGuid);
+                XElement persistentApplication = GetElement(srvAccessDoc, "PersistentApplication");
+                SetNodeAttribute(persistentApplication, "ApplicationGuid", cc.AppGuid);
 
                 Log(string.Format("   - {0} : ServerEndPoint node", accessGconfigFile));
-                XElement dataSource = GetElement(srvAccessDoc, "ServerEndPoint");
-                SetNodeAttribute(dataSource, "Name", cc.DataStore);
+                XElement serverEndPoint = GetElement(srvAccessDoc, "ServerEndPoint");
+                SetNodeAttribute(serverEndPoint, "Name", cc.DataStore);
 
                 Log(string.Format("   - {0} : AccessManager node", accessGconfigFile));
                 XElement accessManager = GetElement(srvAccessDoc, "AccessManager");
@@ -2758,10 +2756,10 @@ namespace Lantedor.Installation
                 }
 
                 Log(string.Format("   - {0} : Telnet node", accessGconfigFile));
-                XElement telnet2 = GetElement(srvAccessDoc, "Telnet");
-                SetNodeAttribute(telnet2, "EnableConsole", cc.EnableConsole);
-                SetNodeAttribute(telnet2, "Password", cc.Password);
-                SetNodeAttribute(telnet2, "Port", (UInt16)cc.TelnetPort);
+                XElement srvAccessTelnet = GetElement(srvAccessDoc, "Telnet");
+                SetNodeAttribute(srvAccessTelnet, "EnableConsole", cc.EnableConsole);
+                SetNodeAttribute(srvAccessTelnet, "Password", cc.Password);
+                SetNodeAttribute(srvAccessTelnet, "Port", (UInt16)cc.TelnetPort);
 
                 srvAccessDoc.Save(accessGconfigFile);
 
@@ -2796,8 +2794,8 @@ namespace Lantedor.Installation
                 SetNodeAttribute(wdEP, "Port", (UInt16)wdc.WDPort);
 
                 Log(string.Format("   - {0} : NetworkBinding node", watchdogGconfigFile));
-                XElement networkBinding3 = GetElement(wdDoc, "NetworkBinding");
-                SetNodeAttribute(networkBinding3, "MacAddress", wdc.m_strMACAddress);
+                XElement wdNetworkBinding = GetElement(wdDoc, "NetworkBinding");
+                SetNodeAttribute(wdNetworkBinding, "MacAddress", wdc.m_strMACAddress);
 
                 Log(string.Format("   - {0} : Watchdog node", watchdogGconfigFile));
                 XElement watchdog = GetElement(wdDoc, "Watchdog");
@@ -2807,16 +2805,16 @@ namespace Lantedor.Installation
                 SetNodeAttribute(watchdog, "TryToConnect", !wdc.m_fClientDisable);
 
                 Log(string.Format("   - {0} : Telnet node", watchdogGconfigFile));
-                XElement telnet3 = GetElement(wdDoc, "Telnet");
-                SetNodeAttribute(telnet3, "EnableConsole", wdc.EnableConsole);
-                SetNodeAttribute(telnet3, "Password", wdc.Password);
-                SetNodeAttribute(telnet3, "Port", (UInt16)wdc.TelnetPort);
+                XElement wdTelnet = GetElement(wdDoc, "Telnet");
+                SetNodeAttribute(wdTelnet, "EnableConsole", wdc.EnableConsole);
+                SetNodeAttribute(wdTelnet, "Password", wdc.Password);
+                SetNodeAttribute(wdTelnet, "Port", (UInt16)wdc.TelnetPort);
 
                 wdDoc.Save(watchdogGconfigFile);
 
                 // The annotations hold the old-version folder only so SetNodeAttribute can resolve
                 // configSource files. They are removed once every document has been saved.
-                accessDoc.RemoveAnnotations<string>();
+                directoryDoc.RemoveAnnotations<string>();
                 srvAccessDoc.RemoveAnnotations<string>();
                 wdDoc.RemoveAnnotations<string>();
             }
@@ -3026,13 +3024,13 @@ namespace Lantedor.Installation
                 throw new ArgumentNullException("name");
             }
 
-            XAttribute xa = element.Attribute("configSource");
-            if (xa != null)
+            XAttribute configSourceAttribute = element.Attribute("configSource");
+            if (configSourceAttribute != null)
             {
                 //file is "splitted", so attempt to modify it in its file
                 try
                 {
-                    string configSource = xa.Value;
+                    string configSource = configSourceAttribute.Value;
                     // These bare exceptions only route control to the fallback below. The catch
                     // swallows them, and the attribute is then written inline.
                     if (element.Document == null)
@@ -3219,7 +3217,7 @@ namespace Lantedor.Installation
         /// </summary>
         private static void UpgradeConfigurationFiles(InstallationType installationType)
         {
-            Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger logger = new Lantedor.Installation.Upgrades.ConfigurationFilesUpgradesLogger(Log);
+            ConfigurationFilesUpgradesLogger logger = new ConfigurationFilesUpgradesLogger(Log);
             try
             {
                 Version previousVersion;
